@@ -1,0 +1,147 @@
+using perfilexmllib;
+using svdconverter;
+using svdtoxmllib;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace consolesvdconverter
+{
+    public class ConsoleMode
+    {
+        public static PerfileXML loadPerfile(PerfileXMLCompilationSettings settings, Project project, string fileName)
+        {
+            try
+            {
+                SvdToXmlConverter svdToXml = null;
+
+                try
+                {
+                    svdToXml = new SvdToXmlConverter(settings);
+                    svdToXml.convertToXML(fileName,
+                        project.XmlSchemaFile,
+                        null,
+                        null,
+                        false,
+                        project.ElementChildDescribeBitfiledState);
+                }
+                catch (SvdToXmlConverterException e)
+                {
+                    Console.WriteLine(e.Message);
+
+                    // Only converter errors print a message; every other failure, including the
+                    // load below, returns null with no output.
+                    return null;
+                }
+                catch (System.Threading.ThreadAbortException)
+                {
+                    return null;
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+
+                PerfileXML perfile = new PerfileXML();
+
+                try
+                {
+                    perfile.LoadXMLs(svdToXml.m_XMLs, svdToXml.m_XMLsNames, svdToXml.m_TopXML, svdToXml.m_TopXMLID, svdToXml.m_ExportNotice, null, null, "experimantal text");
+                }
+                catch (PerfileXMLException)
+                {
+                    return null;
+                }
+
+                return perfile;
+            }
+            catch (System.Threading.ThreadAbortException)
+            {
+                return null;
+            }
+            catch (Exception e)
+            {
+                if (e.InnerException != null)
+                    if (e.InnerException.GetType() == typeof(SvdToXmlConverterException))
+                    {
+                        return null;
+                    }
+
+                return null;
+            }
+        }
+
+        public static void directoryConversion(PerfileXMLCompilationSettings settings, Project project)
+        {
+            try
+            {
+                // Only files matching "*.svd" directly in this folder are read; subfolders are not
+                // searched. An empty folder is reported as an error and nothing is written.
+                List<string> fileNames = new List<string>(Directory.GetFiles(project.TopArchitectureFile, "*.svd"));
+
+                if (fileNames.Count == 0)
+                {
+                    throw new Exception("Cannot convert empty directory!");
+                }
+
+                // Records how many inputs take part, counting the base file.
+                settings.inputsSize = fileNames.Count;
+
+                String maxSvdFile = null;
+                int longestSvdFile = -1;
+                foreach (var item in fileNames)
+                {
+                    var fi = new System.IO.FileInfo(item);
+
+                    // Strict greater-than keeps the first of several equally sized files. The cast
+                    // to int assumes no file exceeds int.MaxValue bytes, or the running maximum
+                    // turns negative.
+                    if (fi.Length > longestSvdFile)
+                    { maxSvdFile = item; longestSvdFile = (int)fi.Length; }
+
+                }
+
+                if (string.IsNullOrEmpty(maxSvdFile))
+                {
+                    throw new Exception("Input Error!");
+                }
+                // The base file is removed so it is not merged into itself a second time below.
+                fileNames.Remove(maxSvdFile);
+
+                // A null result here, from a failed base conversion, makes the first UpdateFrom or
+                // compileAndWrite call fail, and the outer handler then ends the run silently.
+                PerfileXML perfilexml = loadPerfile(settings, project, maxSvdFile);
+                foreach (var svdFileName in fileNames)
+                {
+                    var pp = loadPerfile(settings, project, svdFileName);
+                    // pp is null when a file failed to convert; what happens then depends on
+                    // UpdateFrom.
+                    perfilexml.UpdateFrom(pp);
+                }
+
+                try
+                {
+                    // A compile or write failure ends the run without output.
+                    perfilexml.compileAndWrite(settings, null, null, null);
+                }
+                catch (PerfileXMLException)
+                {
+                    return;
+                }
+            }
+            catch (System.Threading.ThreadAbortException)
+            {
+            }
+            catch (Exception e)
+            {
+                if (e.InnerException != null)
+                    if (e.InnerException.GetType() == typeof(SvdToXmlConverterException))
+                    {
+                        return;
+                    }
+            }
+
+        }
+    }
+
+}
