@@ -14,7 +14,7 @@ namespace perfilexmllib
             /// <summary>
             /// decimal bitfield value format
             /// </summary>
-            Decimal,
+            Integer,
             /// <summary>
             /// hexadecimal bitfield value format
             /// </summary>
@@ -204,7 +204,7 @@ namespace perfilexmllib
             extractStatesFromDescriptions = true;
             useRepeatCommands = false;
             
-            bitfieldValuesFormat = BitFieldValuesFormat.Decimal;
+            bitfieldValuesFormat = BitFieldValuesFormat.Integer;
 
             module_name = emptyStr;
             inputsSize = 1;
