@@ -19,6 +19,7 @@ namespace svdtoxmllib
             // Only the directory part of the given path is kept; the log file is always named
             // svdlog.log inside that directory.
             m_outputLogFilePath = Path.Combine(Path.GetDirectoryName(logFilePath), "svdlog.log");
+            m_outputLogFile = new StreamWriter(m_outputLogFilePath);
         }
 
         public void addMessage(string message)

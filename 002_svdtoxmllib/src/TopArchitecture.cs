@@ -1,8 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Xml;
 using System.Xml.Schema;
+using System.Xml.Serialization;
 
 namespace svdtoxmllib
 {
@@ -22,6 +26,50 @@ namespace svdtoxmllib
         public TopArchitecture(perfilexmllib.PerfileXMLCompilationSettings settings)
         {
             m_settings = settings;
+        }
+
+        /// <summary>
+        /// Reads a description file into m_Top through a reader that validates it against the
+        /// schema file, then runs the preparation passes in their order: the peripheral filter,
+        /// the inheritance of derivedFrom, the expansion of arrays and clusters, then of the
+        /// clusters nested in clusters, and the register sizes. Validation problems are queued as
+        /// warnings, except those on schemaVersion, which stop the load like every other failure.
+        /// </summary>
+        public void LoadArchitecture(string fileName, string xsdFileName, List<string> messageQueue, Mutex messageQueueMutex, List<string> errors)
+        {
+            messageQueueInternal = messageQueue;
+            messageQueueMutexInternal = messageQueueMutex;
+
+            XmlReaderSettings readerSettings = new XmlReaderSettings();
+            readerSettings.Schemas.Add(null, xsdFileName);
+            readerSettings.ValidationType = ValidationType.Schema;
+            readerSettings.ValidationEventHandler += HandleValidationWarnings;
+
+            XmlSerializer serializer = new XmlSerializer(typeof(device), new XmlRootAttribute("device"));
+            using (XmlReader reader = XmlReader.Create(fileName, readerSettings))
+            {
+                m_Top = (device)serializer.Deserialize(reader);
+            }
+
+            if (m_Top.m_peripherals == null || FilterInstances(m_Top.m_peripherals, Requestor.default_requestor))
+            {
+                throw new Exception("Device '" + m_Top.m_name + "' has no peripherals");
+            }
+
+            InheritsComponents();
+            GenerateArrayRegister();
+            foreach (Registers registers in m_Top.m_peripherals.m_peripheral.Select(p => p.m_registers).Distinct())
+            {
+                if (registers != null && registers.m_cluster != null)
+                {
+                    foreach (Cluster c in registers.m_cluster)
+                    {
+                        if (c.m_cluster != null)
+                            GenerateArrayRegisterInCluster(c.m_cluster);
+                    }
+                }
+            }
+            CheckAndUpdateRegistersSizes();
         }
 
         /// <summary>
@@ -505,8 +553,14 @@ namespace svdtoxmllib
         {
             // hier dimension bearbeitung
 
+            // A derived peripheral shares its source's Registers object, which is expanded once.
+            List<Registers> expanded = new List<Registers>();
             foreach (Peripheral p in m_Top.m_peripherals.m_peripheral)
             {
+                if (p.m_registers == null || expanded.Contains(p.m_registers))
+                    continue;
+                expanded.Add(p.m_registers);
+
                 if (p.m_registers != null)
                 {
                     if (p.m_registers.m_register.Count > 0)
@@ -727,10 +781,8 @@ namespace svdtoxmllib
                     }
                 }
 
-                if (_register.m_dim != null)
+                if (_register.m_i_dim > 0)
                 {
-                    // A register that has a dim string but a numeric dim of 0 produces no output
-                    // entry.
                     if (_register.m_i_dim > 0)
                     {
                         string delimiter = ",";
