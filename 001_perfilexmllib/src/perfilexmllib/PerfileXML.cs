@@ -1815,6 +1815,174 @@ namespace perfilexmllib
 
 
 		/**
+		 * Merges the document of another input into this one. What only some inputs hold is kept
+		 * under their conditions, cpuis("<device name>") joined with "||", and sifElements counts
+		 * the inputs that hold it. A null other, from an input that failed to convert, changes
+		 * nothing.
+		 */
+		public void UpdateFrom(PerfileXML other)
+		{
+			if (other == null)
+				return;
+
+			// On the first merge, this document's own items take its condition; later merges find
+			// them counted already.
+			string own_condition = "cpuis(\"" + mName + "\")";
+			foreach (SubSystem sub in mSubSystems)
+				SetOwnCondition(sub, own_condition);
+
+			string condition = "cpuis(\"" + other.mName + "\")";
+			foreach (SubSystem other_sub in other.mSubSystems)
+			{
+				SubSystem sub = mSubSystems.Find(s => s.Name == other_sub.Name);
+				if (sub == null)
+				{
+					sub = new SubSystem();
+					sub.Name = other_sub.Name;
+					mSubSystems.Add(sub);
+				}
+				MergeSubSystem(sub, other_sub, other, condition);
+			}
+		}
+
+		private static void AddCondition(ref string sifCondition, ref int sifElements, string condition)
+		{
+			sifCondition = sortAndRemoveDuplicatesFromSifCondition(sifCondition + "||" + condition);
+			sifElements++;
+		}
+
+		private void SetOwnCondition(SubSystem sub, string condition)
+		{
+			if (sub.sifElements == 0)
+				AddCondition(ref sub.sifCondition, ref sub.sifElements, condition);
+			foreach (object item in sub.Items)
+			{
+				if (item.GetType() == typeof(SubSystem))
+					SetOwnCondition((SubSystem)item, condition);
+				else
+				{
+					SubSystemContainer container = (SubSystemContainer)item;
+					if (container.sifElements == 0)
+						AddCondition(ref container.sifCondition, ref container.sifElements, condition);
+					SetSlicesCondition(mComponents.Find(m => m.id == container.id).SubModules, condition, true);
+				}
+			}
+		}
+
+		/**
+		 * Gives the condition to every slice of a slices tree; with only_new, to those that have
+		 * none yet.
+		 */
+		private static void SetSlicesCondition(SubModule slices, string condition, bool only_new)
+		{
+			if (slices == null || slices.Items == null)
+				return;
+			foreach (object item in slices.Items)
+			{
+				if (item.GetType() == typeof(SubModule))
+					SetSlicesCondition((SubModule)item, condition, only_new);
+				else if (!only_new || ((SubModuleContainer)item).sifElements == 0)
+					AddCondition(ref ((SubModuleContainer)item).sifCondition, ref ((SubModuleContainer)item).sifElements, condition);
+			}
+		}
+
+		private void MergeSubSystem(SubSystem sub, SubSystem other_sub, PerfileXML other, string condition)
+		{
+			AddCondition(ref sub.sifCondition, ref sub.sifElements, condition);
+			List<object> items = new List<object>(sub.Items ?? new object[0]);
+			foreach (object other_item in other_sub.Items)
+			{
+				if (other_item.GetType() == typeof(SubSystem))
+				{
+					SubSystem other_child = (SubSystem)other_item;
+					SubSystem child = (SubSystem)items.Find(item => item.GetType() == typeof(SubSystem) && ((SubSystem)item).Name == other_child.Name);
+					if (child == null)
+					{
+						child = new SubSystem();
+						child.Name = other_child.Name;
+						items.Add(child);
+					}
+					MergeSubSystem(child, other_child, other, condition);
+					continue;
+				}
+
+				SubSystemContainer other_container = (SubSystemContainer)other_item;
+				Module other_module = other.mComponents.Find(m => m.id == other_container.id);
+				List<SubSystemContainer> same_name = items.FindAll(item => item.GetType() == typeof(SubSystemContainer) && ((SubSystemContainer)item).ShortName == other_container.ShortName).ConvertAll(item => (SubSystemContainer)item);
+				SubSystemContainer added = new SubSystemContainer(other_container);
+				added.sifCondition = "";
+				added.sifElements = 0;
+				AddCondition(ref added.sifCondition, ref added.sifElements, condition);
+
+				if (same_name.Count == 0)
+				{
+					// A new container brings its module, under an id that no module here has.
+					int number = mComponents.Count;
+					while (mComponents.Exists(m => m.id == "xml" + number))
+						number++;
+					other_module.id = "xml" + number;
+					SetSlicesCondition(other_module.SubModules, condition, false);
+					mComponents.Add(other_module);
+					added.id = other_module.id;
+					added.corresponding_module = other_module;
+					items.Add(added);
+					continue;
+				}
+
+				SubSystemContainer container = same_name.Find(c => c.@base == other_container.@base) ?? same_name[0];
+				Module module = mComponents.Find(m => m.id == container.id);
+				MergeSlices(module.SubModules, other_module.SubModules, condition);
+				if (container.@base == other_container.@base)
+					AddCondition(ref container.sifCondition, ref container.sifElements, condition);
+				else
+				{
+					added.id = module.id;
+					added.corresponding_module = module;
+					items.Add(added);
+				}
+			}
+			sub.Items = items.ToArray();
+		}
+
+		/**
+		 * Merges another slices tree into this one: a slice equal to one at the same place takes
+		 * the condition too, and the others are added with it.
+		 */
+		private static void MergeSlices(SubModule slices, SubModule other_slices, string condition)
+		{
+			if (other_slices == null || other_slices.Items == null)
+				return;
+			List<object> items = new List<object>(slices.Items ?? new object[0]);
+			foreach (object other_item in other_slices.Items)
+			{
+				if (other_item.GetType() == typeof(SubModule))
+				{
+					SubModule other_sub = (SubModule)other_item;
+					SubModule sub = (SubModule)items.Find(item => item.GetType() == typeof(SubModule) && ((SubModule)item).Name == other_sub.Name);
+					if (sub != null)
+						MergeSlices(sub, other_sub, condition);
+					else
+					{
+						SetSlicesCondition(other_sub, condition, false);
+						items.Add(other_sub);
+					}
+					continue;
+				}
+
+				SubModuleContainer other_slice = (SubModuleContainer)other_item;
+				SubModuleContainer slice = (SubModuleContainer)items.Find(item => item.GetType() == typeof(SubModuleContainer) && ((SubModuleContainer)item).mOffset == other_slice.mOffset && ((SubModuleContainer)item).CompareWith(other_slice));
+				if (slice == null)
+				{
+					slice = other_slice;
+					items.Add(slice);
+				}
+				AddCondition(ref slice.sifCondition, ref slice.sifElements, condition);
+			}
+			slices.Items = items.ToArray();
+		}
+
+
+		/**
 		 * Writes message to log
 		 */
 		private void SendMessage(string message, List<string> messageQueue, Mutex messageQueueMutex)
