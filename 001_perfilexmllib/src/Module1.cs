@@ -7,7 +7,7 @@ public static class Module1
     /// The number of lines that the description file loader puts ahead of a file's own text
     /// before it validates it. It puts none, so warning line numbers stay as they are.
     /// </summary>
-    public static int l = 0;
+    public const int l = 0;
 
     /// <summary>
     /// Aligns the menu items of a finished .m menu file in place.
