@@ -78,6 +78,21 @@ namespace tests
         }
 
         [Fact]
+        public void CompileAndWrite_OfTheSameDocumentWithoutRepeatCommandsAfterARepeatWritesEachCopy()
+        {
+            PerfileXML perfile = PerfileDocuments.Load();
+            PerfileXMLCompilationSettings settings = PerfileDocuments.Settings(PerfileDocuments.TempFolder());
+            settings.useRepeatCommands = true;
+            Compile(settings, perfile);
+            settings.useRepeatCommands = false;
+
+            string per = Compile(settings, perfile);
+
+            Assert.Contains("tree \"CH[1]\"", per);
+            Assert.DoesNotContain("repeat", per);
+        }
+
+        [Fact]
         public void CompileAndWrite_WithoutRepeatCommandsWritesEachIndexedSubSlice()
         {
             string per = Compile(PerfileDocuments.Settings(PerfileDocuments.TempFolder()));

@@ -68,10 +68,12 @@ namespace perfilexmllib
                                 }
                             }
                         }
-                        // The copies after the first are written by the repeat of the first one.
-                        if (sub.getRepeatable() && Regex.Match(sub.Name, r_brackets).Groups["number"].Value != indexes[0])
+                        // The copies after the first are written by the repeat of the first one. The
+                        // group found in this walk decides, since the mark stays from earlier walks.
+                        bool repeat = indexes != null;
+                        if (repeat && Regex.Match(sub.Name, r_brackets).Groups["number"].Value != indexes[0])
                             continue;
-                        CompileAndWriteSubModules(wr, sub, settings, PER, PH, merged_modules_sif_condition, wr.PerIndent, in_repeat || sub.getRepeatable(), sub.getRepeatable(), indexes, offsets);
+                        CompileAndWriteSubModules(wr, sub, settings, PER, PH, merged_modules_sif_condition, wr.PerIndent, in_repeat || repeat, repeat, indexes, offsets);
                     }
                     else if (item.GetType() == typeof(SubModuleContainer))
                     {
