@@ -25,14 +25,14 @@ namespace tests
   </peripherals>");
         }
 
-        private static string Run(params string[] args)
+        private static string Run(int exitCode, params string[] args)
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                Assert.Equal(args.Length < 2 ? 1 : 0, Program.Main(args));
+                Assert.Equal(exitCode, Program.Main(args));
             }
             finally
             {
@@ -55,7 +55,7 @@ namespace tests
             File.Copy(SvdFiles.Chip, Path.Combine(input, "chip.svd"));
             string output = Path.Combine(PerfileDocuments.TempFolder(), "out");
 
-            Assert.Equal("", Run(input, output));
+            Assert.Equal("", Run(0, input, output));
 
             string per = File.ReadAllText(Path.Combine(output, "perchip.per"));
             Assert.Contains("    base 0x40001000\n    group.long 0x0++0x03\n    line.long 0x00 \"CTRL,Control register\"\n", per);
@@ -77,7 +77,7 @@ namespace tests
             SvdFiles.Variant(input, "chipb.svd", SecondDevice);
             string output = Path.Combine(PerfileDocuments.TempFolder(), "out");
 
-            Assert.Equal("", Run(input, output));
+            Assert.Equal("", Run(0, input, output));
 
             string per = File.ReadAllText(Path.Combine(output, "perchips.per"));
             Assert.Contains("autoindent.on center tree\n\ntree \"TIMERS (Timer)\"\n    tree \"TIMER0\"\n        base 0x40000000\n        group.long 0x0++0x03\n", per);
@@ -100,7 +100,7 @@ namespace tests
             File.WriteAllText(special, "<module=\"UART0\"><register name=\"DATA\"><type=\"hidden\">\n");
             string output = Path.Combine(PerfileDocuments.TempFolder(), "out");
 
-            Run(input, output, special);
+            Run(0, input, output, special);
 
             Assert.Contains("    hgroup.byte 0x8++0x00\n    hide.byte 0x00 \"DATA,Data\"\n", File.ReadAllText(Path.Combine(output, "perchip.per")));
         }
@@ -108,7 +108,7 @@ namespace tests
         [Fact]
         public void Main_WithoutTheFoldersPrintsTheUsage()
         {
-            Assert.Equal("Usage: consolesvdconverter <folder with .svd files> <output folder> [<special elements file>]" + Environment.NewLine, Run());
+            Assert.Equal("Usage: consolesvdconverter <folder with .svd files> <output folder> [<special elements file>]" + Environment.NewLine, Run(1));
         }
 
         [Fact]
@@ -118,7 +118,9 @@ namespace tests
             SvdFiles.Variant(input, "bad.svd", text => text.Substring(0, text.IndexOf("</peripherals>")));
             string output = Path.Combine(PerfileDocuments.TempFolder(), "out");
 
-            Assert.StartsWith("ERROR: ", Run(input, output));
+            string printed = Run(1, input, output);
+            Assert.StartsWith("ERROR: ", printed);
+            Assert.Equal(1, printed.Split('\n').Length - 1);
             Assert.False(Directory.Exists(output));
         }
 
@@ -130,7 +132,7 @@ namespace tests
             File.WriteAllText(Path.Combine(input, "small.svd"), "<device");
             string output = Path.Combine(PerfileDocuments.TempFolder(), "out");
 
-            Assert.StartsWith("ERROR: ", Run(input, output));
+            Assert.StartsWith("ERROR: ", Run(0, input, output));
             Assert.DoesNotContain("sif", File.ReadAllText(Path.Combine(output, "perchip.per")));
         }
 
@@ -139,8 +141,18 @@ namespace tests
         {
             string output = Path.Combine(PerfileDocuments.TempFolder(), "out");
 
-            Assert.Equal("", Run(Input("empty"), output));
+            Assert.Equal("Cannot convert empty directory!" + Environment.NewLine, Run(1, Input("empty"), output));
             Assert.False(Directory.Exists(output));
+        }
+
+        [Fact]
+        public void Main_PrintsWhyTheOutputCannotBeWritten()
+        {
+            string input = Input("chip");
+            File.Copy(SvdFiles.Chip, Path.Combine(input, "chip.svd"));
+            string output = Path.Combine(input, "chip.svd");
+
+            Assert.StartsWith("Cannot create output directory: ", Run(1, input, output));
         }
     }
 }

@@ -29,6 +29,7 @@ namespace tests
             <Field range='0:0'><ShortName>EN</ShortName><LongName>Enable</LongName>
               <Values><Entry><Value>0</Value><Description>Disabled</Description></Entry><Entry><Value>1</Value><Description>Enabled</Description></Entry></Values></Field>
             <Field range='2:1'><ShortName>PAR</ShortName><LongName>Parity selection. 0: Even parity 1: Odd parity</LongName></Field>
+            <Field range='3:3'><ShortName>EV</ShortName><LongName>Event</LongName><Access>RW_EventFld</Access></Field>
           </Fields></Register></Registers></Slice>
       <Slice offset='0x20' size='4' access='read-only'><Name>STAT</Name>
         <Registers><Register offset='0x0' size='4'><ShortName>STAT</ShortName><LongName>Status</LongName></Register></Registers></Slice>

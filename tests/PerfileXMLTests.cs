@@ -48,10 +48,13 @@ namespace tests
         [Fact]
         public void CompileAndWrite_FieldsGetTheirValuesOrTheStatesOfTheirDescription()
         {
-            string per = Compile(PerfileDocuments.Settings(PerfileDocuments.TempFolder()));
+            string folder = PerfileDocuments.TempFolder();
+            string per = Compile(PerfileDocuments.Settings(folder));
 
             Assert.Contains("bitfld.long 0x00 0. \"EN,Enable\" \"Disabled,Enabled\"", per);
             Assert.Contains("bitfld.long 0x00 1.--2. \"PAR,Parity selection\" \"0: Even parity,1: Odd parity,?,?\"", per);
+            Assert.Contains("eventfld.long 0x00 3. \"EV,Event\" \"0,1\"", per);
+            Assert.Contains("eventfld.long 0x00 3. \"EV,Event\" \"0,1\"", File.ReadAllText(Path.Combine(folder, "output", "tim0.ph")));
         }
 
         [Fact]
@@ -75,6 +78,34 @@ namespace tests
             Assert.Contains("    repeat 2. (list 0. 1.) (list 0x00 0x20)\n        tree \"CH[$1]\"\n            wgroup.long ($2+0x100)++0x03\n", per);
             Assert.Contains("        tree.end\n    repeat.end\n", per);
             Assert.DoesNotContain("0x120", per);
+        }
+
+        [Fact]
+        public void CompileAndWrite_WithRepeatCommandsTakesIndexedSubSlicesThatBeginWithAnEmptyOne()
+        {
+            PerfileXMLCompilationSettings settings = PerfileDocuments.Settings(PerfileDocuments.TempFolder());
+            settings.useRepeatCommands = true;
+            string empty = "<SubSlices Name='E'/>";
+            // An empty sub-slice opens the first copy, or the second, whose slice then lies in a nested
+            // sub-slice.
+            string first = PerfileDocuments.Timer.Replace("<SubSlices Name='CH[0]'>", "<SubSlices Name='CH[0]'>" + empty);
+            string later = PerfileDocuments.Timer.Replace("<SubSlices Name='CH[1]'>", "<SubSlices Name='CH[1]'>" + empty + "<SubSlices Name='S'>").Replace("</SubSlices>\n  </Slices>", "</SubSlices></SubSlices>\n  </Slices>");
+
+            Assert.Contains("    tree \"CH[0]\"\n        tree \"E\"\n        tree.end\n        wgroup.long 0x100++0x03\n", Compile(settings, PerfileDocuments.Load(first)));
+            Assert.Contains("    tree \"CH[1]\"\n        tree \"E\"\n        tree.end\n        tree \"S\"\n            wgroup.long 0x120++0x03\n", Compile(settings, PerfileDocuments.Load(later)));
+        }
+
+        [Fact]
+        public void AlignMenuItems_CountsATabAsFourSpaces()
+        {
+            string menu = Path.Combine(PerfileDocuments.TempFolder(), "menchip.m");
+            File.WriteAllText(menu, "\t\tmenuitem \"ABCDEFGH\" \"per , x\"\nmenuitem \"A\" \"per , y\"\n");
+
+            Module1.au(menu);
+
+            string[] lines = File.ReadAllLines(menu);
+            Assert.Equal(32, lines[0].IndexOf("\"per"));
+            Assert.Equal(32, lines[1].IndexOf("\"per"));
         }
 
         [Fact]

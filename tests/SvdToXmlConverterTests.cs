@@ -35,6 +35,31 @@ namespace tests
         }
 
         [Fact]
+        public void ConvertToXML_ExpandsIndexRangesArraysWithoutDescriptionAndNestedClusters()
+        {
+            string svd = SvdFiles.Variant(PerfileDocuments.TempFolder(), "arrays.svd", text => text.Replace("  </peripherals>", @"    <peripheral><name>ARR</name><description>Arrays</description><baseAddress>0x40005000</baseAddress>
+      <registers>
+        <register><name>R%s</name><addressOffset>0x10</addressOffset><dim>2</dim><dimIncrement>4</dimIncrement><dimIndex>2-3</dimIndex>
+          <fields>
+            <field><name>B%s</name><bitOffset>0</bitOffset><bitWidth>1</bitWidth><dim>2</dim><dimIncrement>1</dimIncrement><dimIndex>1-2</dimIndex></field>
+            <field><name>E%s</name><description>Event</description><bitOffset>4</bitOffset><bitWidth>1</bitWidth><dim>2</dim><dimIncrement>1</dimIncrement><dimIndex>A,B</dimIndex>
+              <enumeratedValues><enumeratedValue><name>Off</name><value>0</value></enumeratedValue><enumeratedValue><name>On</name><value>1</value></enumeratedValue></enumeratedValues></field>
+          </fields></register>
+        <cluster><dim>2</dim><dimIncrement>0x20</dimIncrement><name>CH[%s]</name><addressOffset>0x100</addressOffset>
+          <cluster><name>SUB</name><addressOffset>0x10</addressOffset><register><name>IN</name><description>Inner</description><addressOffset>0x8</addressOffset></register></cluster></cluster>
+        <cluster><name>GRP</name><addressOffset>0x200</addressOffset>
+          <cluster><name>SUB</name><addressOffset>0x10</addressOffset><register><name>IN</name><description>Inner</description><addressOffset>0x8</addressOffset></register></cluster></cluster>
+      </registers></peripheral>
+  </peripherals>"));
+
+            string per = SvdFiles.CompileToPer(svd);
+
+            Assert.Contains("    group.long 0x10++0x03\n    line.long 0x00 \"R2,UNKN_DESC\"\n        bitfld.long 0x00 5. \"EB,Event B\" \"Off,On\"\n        bitfld.long 0x00 4. \"EA,Event A\" \"Off,On\"\n        bitfld.long 0x00 1. \"B2,\" \"0,1\"\n        bitfld.long 0x00 0. \"B1,\" \"0,1\"\n    group.long 0x14++0x03\n    line.long 0x00 \"R3,UNKN_DESC\"\n", per);
+            Assert.Contains("    tree \"CH[1]\"\n        tree \"SUB\"\n            group.long 0x138++0x03\n            line.long 0x00 \"IN,Inner\"\n", per);
+            Assert.Contains("    tree \"GRP\"\n        tree \"SUB\"\n            group.long 0x218++0x03\n            line.long 0x00 \"IN,Inner\"\n", per);
+        }
+
+        [Fact]
         public void ConvertToXML_WithElementChildDescribeBitfiledStateNamesValuesAfterTheirDescriptions()
         {
             PerfileXMLCompilationSettings settings = new PerfileXMLCompilationSettings();
@@ -64,7 +89,7 @@ namespace tests
         {
             string svd = SvdFiles.Variant(PerfileDocuments.TempFolder(), "bad.svd", text => text.Substring(0, text.IndexOf("</peripherals>")));
 
-            SvdToXmlConverterException e = Assert.Throws<SvdToXmlConverterException>(() => SvdFiles.Convert(svd, new PerfileXMLCompilationSettings()));
+            System.Exception e = Assert.Throws<SvdToXmlConverterException>(() => SvdFiles.Convert(svd, new PerfileXMLCompilationSettings()));
             Assert.StartsWith("ERROR: ", e.Message);
             Assert.Contains("Unexpected end of file", e.Message);
         }

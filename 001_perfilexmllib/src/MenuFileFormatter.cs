@@ -73,8 +73,8 @@ internal static class MenuFileFormatter
                                 while (thisLine[spaceschar] != '"');
                             }
                             spaceschar += 1;
-                            // A tab in the indentation counts as one character here, although the
-                            // second pass writes it as four spaces.
+                            // A tab counts as the four spaces that the second pass writes for it.
+                            spaceschar += (thisLine.Substring(0, spaceschar).Split('\t').Length - 1) * 3;
                             current_id_size = (spaceschar > max_id_size) ? spaceschar : max_id_size;
                             max_id_size = current_id_size;
                         }
@@ -189,16 +189,14 @@ internal static class MenuFileFormatter
                                 while (thisLine[spaceschar] != '"')
                                     spaceschar += 1;
                                 new_line_len = 0;
-                                // The count stops two characters short, and the +2 below makes it
-                                // up, so the copy runs from the opening quote to the end of the
-                                // line.
-                                i = spaceschar + 2;
+                                // The copy runs from the opening quote to the end of the line.
+                                i = spaceschar;
                                 while (i < thisLine.Length)
                                 {
                                     new_line_len += 1;
                                     i += 1;
                                 }
-                                new_line = thisLine.Substring(spaceschar, new_line_len + 2);
+                                new_line = thisLine.Substring(spaceschar, new_line_len);
                                 sw_m_tmp.Write(new_line);
                                 sw_m_tmp.WriteLine("");
                             }

@@ -5,11 +5,14 @@ namespace svdtoxmllib
 /** Class SvdToXmlConverterException. */
     public class SvdToXmlConverterException : Exception
     {
-	/** Field Message. */
-	public new string Message;
+	/** Field m_message. */
+	private string m_message;
+
+	/** Property Message: the composed text. */
+	public override string Message { get { return m_message; } }
 
 	/** Constructor SvdToXmlConverterException. */
-	public SvdToXmlConverterException(Exception e, Exception inner, string sourceUri, string msg1, string msg2)
+	public SvdToXmlConverterException(Exception e, Exception inner, string sourceUri, string msg1, string msg2) : base(null, e)
 	    {
 	    if (null != sourceUri)
 		{
@@ -28,39 +31,39 @@ namespace svdtoxmllib
 	       || ((null != msg1)      && ("" != msg1) )
 	       || ((null != msg2)      && ("" != msg2) ) )
 		{
-		Message = "";
+		m_message = "";
 		if ((null != sourceUri) && ("" != sourceUri))
 		    {
-		    Message = "ERROR: " + sourceUri + ": ";
+		    m_message = "ERROR: " + sourceUri + ": ";
 		    }
 		else
 		    {
-		    Message = "ERROR: ";
+		    m_message = "ERROR: ";
 		    }
 		// When both messages are present they are joined with ": ". Otherwise whichever one is
 		// present is used alone.
 		if ((null != msg1) && ("" != msg1) && (null != msg2) && ("" != msg2) )
 		    {
-		    Message = Message + msg1 + ": " + msg2;
+		    m_message = m_message + msg1 + ": " + msg2;
 		    }
 		else if ((null != msg1) && ("" != msg1))
 		    {
-		    Message = Message + msg1;
+		    m_message = m_message + msg1;
 		    }
 		else if ((null != msg2) && ("" != msg2))
 		    {
-		    Message = Message + msg2;
+		    m_message = m_message + msg2;
 		    }
 		}
 	    else
 		{
 		// Used when the source and both messages are all empty.
-		Message = "ERROR: Unknown source and message...";
+		m_message = "ERROR: Unknown source and message...";
 		}
 	    }
 
 	/** Constructor SvdToXmlConverterException. */
-	public SvdToXmlConverterException(Exception e, string sourceUri, string msg)
+	public SvdToXmlConverterException(Exception e, string sourceUri, string msg) : base(null, e)
 	    {
 	    if (null != sourceUri)
 		{
@@ -77,22 +80,22 @@ namespace svdtoxmllib
 		    {
 		    if ((null != msg) && ("" != msg))
 			{
-			Message = "ERROR: " + sourceUri + ": " + msg;
+			m_message = "ERROR: " + sourceUri + ": " + msg;
 			}
 		    else
 			{
-			Message = "ERROR: " + sourceUri;
+			m_message = "ERROR: " + sourceUri;
 			}
 		    }
 		else
 		    {
 		    // Reached only when msg is non-empty and the source is empty.
-		    Message = "ERROR: " + msg;
+		    m_message = "ERROR: " + msg;
 		    }
 		}
 	    else
 		{
-		Message = "ERROR: Unknown source and message...";
+		m_message = "ERROR: Unknown source and message...";
 		}
 	    }
 

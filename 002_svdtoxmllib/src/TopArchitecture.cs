@@ -824,14 +824,13 @@ namespace svdtoxmllib
                                 // result   
                                 string[] words = dimIndex.Split(delimiterChars);
 
-                                // For "2-5" the array has length 6, slots 2 to 5 hold "2" to "5",
-                                // and slots 0 and 1 stay null.
-                                indizes = new string[Convert.ToInt32(words[1]) + 1];
+                                // For "2-5" the array has length 4, and slots 0 to 3 hold "2" to "5".
+                                indizes = new string[Convert.ToInt32(words[1]) - Convert.ToInt32(words[0]) + 1];
 
                                 for (int i = Convert.ToInt32(words[0]); i <= Convert.ToInt32(words[1]); i++)
                                 {
                                     int n = i;
-                                    indizes[i] = n.ToString();
+                                    indizes[i - Convert.ToInt32(words[0])] = n.ToString();
                                 }
                             }
                         }
@@ -966,9 +965,8 @@ namespace svdtoxmllib
                                     
 
                                 // Array registers take the description text before the first %s,
-                                // with no index. A description is required here, since
-                                // descriptions is otherwise null.
-                                _newRegister.m_description = descriptions[0];
+                                // with no index, and none without a description.
+                                _newRegister.m_description = descriptions?[0];
 
                                 if (_register.m_derivated != null)
                                 {
@@ -1005,7 +1003,7 @@ namespace svdtoxmllib
                                     }
                                 }
 
-                                _newRegister.m_description = descriptions[0];
+                                _newRegister.m_description = descriptions?[0];
 
                                 if (_register.m_derivated != null)
                                 {
@@ -1052,8 +1050,7 @@ namespace svdtoxmllib
 
         /// <summary>
         /// This returns a new list in which each field with dim &gt; 0 becomes m_i_dim fields
-        /// shifted by dimIncrement bits. Other fields pass through as the same objects. A
-        /// description is required for array fields.
+        /// shifted by dimIncrement bits. Other fields pass through as the same objects.
         /// </summary>
         public List<Field> GenerateNewFields(List<Field> input)
         {
@@ -1097,12 +1094,12 @@ namespace svdtoxmllib
                             // result   
                             string[] words = dimIndex.Split(delimiterChars);
 
-                            indizes = new string[Convert.ToInt32(words[1]) + 1];
+                            indizes = new string[Convert.ToInt32(words[1]) - Convert.ToInt32(words[0]) + 1];
 
                             for (int i = Convert.ToInt32(words[0]); i <= Convert.ToInt32(words[1]); i++)
                             {
                                 int n = i;
-                                indizes[i] = n.ToString();
+                                indizes[i - Convert.ToInt32(words[0])] = n.ToString();
                             }
                         }
                     }
@@ -1128,9 +1125,10 @@ namespace svdtoxmllib
 
                     // Each copy moves the bit range by dimIncrement. For example, lsb 0, msb 3 and
                     // increment 4 give bits 0-3, 4-7 and 8-11. A null increment converts to 0, so
-                    // every copy keeps the same bits.
-                    int lsb = (int)field.m_i_lsb;
-                    int msb = (int)field.m_i_msb;
+                    // every copy keeps the same bits. A field given by bitOffset and bitWidth starts
+                    // from those.
+                    int lsb = (int)(field.m_i_bitWidth > 0 ? field.m_i_bitOffset : field.m_i_lsb);
+                    int msb = (int)(field.m_i_bitWidth > 0 ? field.m_i_bitOffset + field.m_i_bitWidth - 1 : field.m_i_msb);
 
                     uint i1 = 0;
 
@@ -1167,18 +1165,17 @@ namespace svdtoxmllib
                                 }
                             }
 
-                            if (descriptions.Length > 1)
+                            if (descriptions != null && descriptions.Length > 1)
                             {
                                 newField.m_description = String.Join((i1).ToString(), descriptions);
                             }
-                            else
+                            else if (descriptions != null)
                             {
                                 // With fake indices the number is appended directly ("Enable2").
                                 // With listed indices, a space is placed before it ("Enable 2").
                                 newField.m_description = descriptions[0] + i1.ToString();
                             }
 
-                            // Only copies made without a dimIndex keep the enumerated values.
                             var et = field.m_enumeratedValues;
                             if (et != null)
                             {
@@ -1208,14 +1205,15 @@ namespace svdtoxmllib
                                 }
                             }
 
-                            if (descriptions.Length > 1)
+                            if (descriptions != null && descriptions.Length > 1)
                             {
                                 newField.m_description = String.Join(indizes[i1], descriptions);
                             }
-                            else
+                            else if (descriptions != null)
                             {
                                 newField.m_description = descriptions[0] + " " + indizes[i1];
                             }                                
+                            newField.m_enumeratedValues = field.m_enumeratedValues;
                         }
 
                         output.Add(newField);

@@ -88,9 +88,8 @@ namespace svdtoxmllib
 
 		    foreach (var cluster in m_cluster)
 			{
-			// A nested cluster with dim zero runs this loop no times, so it adds nothing to the
-			// copy. That makes the dim == 0 branch below unreachable from here.
-			for (var k=0u;k<cluster.m_i_dim;k++)
+			// A nested cluster with dim zero is copied once, through the dim == 0 branch below.
+			for (var k=0u;k<(cluster.m_i_dim > 0 ? cluster.m_i_dim : 1);k++)
 			    {
 			    var b_cluster = new Cluster();
 			    b_cluster.m_register= new List<Register>();
@@ -141,8 +140,8 @@ namespace svdtoxmllib
 		}
 	    else
 		{
-		// Non-repeated cluster: the child clusters are folded into a single holder cluster, and
-		// that holder replaces the children.
+		// Non-repeated cluster: the child clusters are expanded into a holder cluster, and the
+		// holder's clusters replace the children, so they stay one level below this cluster.
 		if (m_cluster != null)
 		    {
 		    var m_cluster_1 = new Cluster();
@@ -151,9 +150,8 @@ namespace svdtoxmllib
 
 		    foreach (var a_cluster in m_cluster)
 			{
-			// As above, a child with dim zero contributes nothing, because the loop only runs for
-			// repeated children.
-			for (var i=0u;i<a_cluster.m_i_dim;i++)
+			// As above, a child with dim zero is copied once.
+			for (var i=0u;i<(a_cluster.m_i_dim > 0 ? a_cluster.m_i_dim : 1);i++)
 			    {
 			    var c_cluster = new Cluster();
 			    c_cluster.m_register= new List<Register>();
@@ -187,7 +185,7 @@ namespace svdtoxmllib
 		    // Clear runs after the loop over the same list has finished, so the enumeration is not
 		    // invalidated.
 		    m_cluster.Clear();
-		    m_cluster.Add(m_cluster_1);
+		    m_cluster.AddRange(m_cluster_1.m_cluster);
 		    }
 
 		if (m_register != null)
@@ -669,10 +667,7 @@ namespace svdtoxmllib
             {
             set
                 {
-                // Unlike the other numeric setters, bitWidth and bitOffset are not trimmed.
-                // Leading whitespace makes the prefix checks miss and the decimal Parse then
-                // fails.
-                string tmp = value;
+                string tmp = value.Trim();
                 if (tmp.StartsWith("0x"))
                     {
                     m_i_bitWidth = uint.Parse(tmp.Substring(2), NumberStyles.HexNumber);
@@ -700,6 +695,7 @@ namespace svdtoxmllib
             {
             set
                 {
+                value = value.Trim();
                 if (value.StartsWith("0x"))
                     {
                     m_i_bitOffset = uint.Parse(value.Substring(2), NumberStyles.HexNumber);

@@ -29,16 +29,16 @@ namespace consolesvdconverter
                 {
                     Console.WriteLine(e.Message);
 
-                    // Only converter errors print a message; every other failure, including the
-                    // load below, returns null with no output.
+                    // Every failure, including the load below, prints its message and returns null.
                     return null;
                 }
                 catch (System.Threading.ThreadAbortException)
                 {
                     return null;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Console.WriteLine(e.Message);
                     return null;
                 }
 
@@ -48,8 +48,9 @@ namespace consolesvdconverter
                 {
                     perfile.LoadXMLs(svdToXml.m_XMLs, svdToXml.m_XMLsNames, svdToXml.m_TopXML, svdToXml.m_TopXMLID, svdToXml.m_ExportNotice, null, null, "experimantal text");
                 }
-                catch (PerfileXMLException)
+                catch (PerfileXMLException e)
                 {
+                    Console.WriteLine(e.Message);
                     return null;
                 }
 
@@ -61,6 +62,7 @@ namespace consolesvdconverter
             }
             catch (Exception e)
             {
+                Console.WriteLine(e.Message);
                 if (e.InnerException != null)
                     if (e.InnerException.GetType() == typeof(SvdToXmlConverterException))
                     {
@@ -71,7 +73,7 @@ namespace consolesvdconverter
             }
         }
 
-        public static void directoryConversion(PerfileXMLCompilationSettings settings, Project project)
+        public static bool directoryConversion(PerfileXMLCompilationSettings settings, Project project)
         {
             try
             {
@@ -108,9 +110,12 @@ namespace consolesvdconverter
                 // The base file is removed so it is not merged into itself a second time below.
                 fileNames.Remove(maxSvdFile);
 
-                // A null result here, from a failed base conversion, makes the first UpdateFrom or
-                // compileAndWrite call fail, and the outer handler then ends the run silently.
+                // A failed base conversion has printed its message and ends the run.
                 PerfileXML perfilexml = loadPerfile(settings, project, maxSvdFile);
+                if (perfilexml == null)
+                {
+                    return false;
+                }
                 foreach (var svdFileName in fileNames)
                 {
                     var pp = loadPerfile(settings, project, svdFileName);
@@ -121,26 +126,30 @@ namespace consolesvdconverter
 
                 try
                 {
-                    // A compile or write failure ends the run without output.
+                    // A compile or write failure prints its message and ends the run.
                     perfilexml.compileAndWrite(settings, null, null, null);
                 }
-                catch (PerfileXMLException)
+                catch (PerfileXMLException e)
                 {
-                    return;
+                    Console.WriteLine(e.Message);
+                    return false;
                 }
             }
             catch (System.Threading.ThreadAbortException)
             {
+                return false;
             }
             catch (Exception e)
             {
+                Console.WriteLine(e.Message);
                 if (e.InnerException != null)
                     if (e.InnerException.GetType() == typeof(SvdToXmlConverterException))
                     {
-                        return;
+                        return false;
                     }
+                return false;
             }
-
+            return true;
         }
     }
 

@@ -9,7 +9,7 @@ namespace consolesvdconverter
     {
         /// <summary>
         /// Converts the SVD files of a folder into one set of per files, named after the folder,
-        /// in the output folder.
+        /// in the output folder. Returns 1 without the folders or when the conversion fails.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -32,8 +32,7 @@ namespace consolesvdconverter
             project.XmlSchemaFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "svd.xsd");
             project.ElementChildDescribeBitfiledState = 0;
 
-            ConsoleMode.directoryConversion(settings, project);
-            return 0;
+            return ConsoleMode.directoryConversion(settings, project) ? 0 : 1;
         }
     }
 }

@@ -77,10 +77,16 @@ namespace perfilexmllib
 
             for (int i = 0; i < thisSubModules.Items.Length; i++)
             {
-                // compare contents of each slice
+                // compare contents of each slice; a plain slice is compared as a slice
+                if (thisSubModules.Items [i].GetType () == typeof (SubModuleContainer) && another.SubModules.Items [i].GetType () == typeof (SubModuleContainer))
+                {
+                    if (((SubModuleContainer)thisSubModules.Items [i]).CompareWith ((SubModuleContainer)another.SubModules.Items [i]) == false)
+                        return false;
+                    continue;
+                }
+                if (thisSubModules.Items [i].GetType () != typeof (SubModule) || another.SubModules.Items [i].GetType () != typeof (SubModule))
+                    return false;
                 SubModule d1 = (SubModule)thisSubModules.Items [i];
-                // Each item is cast to SubModule, so a top-level item that is a SubModuleContainer
-                // throws InvalidCastException here instead of returning false.
                 SubModule d2 = (SubModule)another.SubModules.Items [i];
 
                 if (d1.CompareWith (d2) == false)
@@ -189,10 +195,9 @@ namespace perfilexmllib
                                         if (submodule.Items != null)
                                         {
 
-                                            // The nested slice is indexed with the outer j. Any
-                                            // item there that is not a SubModuleContainer throws
-                                            // on the cast.
-                                            SubModuleContainer subcontainer_new = (SubModuleContainer)submodule.Items[j];
+                                            // The offset comes from the first item of the nested
+                                            // slice.
+                                            SubModuleContainer subcontainer_new = (SubModuleContainer)submodule.Items[0];
 
                                             if (first_offset == null)
                                             {
@@ -208,7 +213,7 @@ namespace perfilexmllib
                                                 break;
                                             }
                                         }
-                                        else
+                                        else if (*previous_slice != null)
                                         {
                                             repeat_argument_index.Add (
                                                 new KeyValuePair<string, List<string>>(
@@ -353,9 +358,9 @@ namespace perfilexmllib
             {
                 foreach (var r in sc.registers.Items)
                 {
-                    if (r.ShortName.Length > maxRegisterFields)
+                    if (r.ShortName.Length + 1 > maxRegisterFields)
                         maxRegisterFields = r.ShortName.Length + 1;
-                    if (Convert.ToInt64(r.size) > MaxValueBitCnt)
+                    if ((Convert.ToInt64(r.size) + 2) * 2 > MaxValueBitCnt)
                         MaxValueBitCnt = (int)((Convert.ToInt64(r.size) + 2) * 2);
                 }
             }
@@ -397,7 +402,7 @@ namespace perfilexmllib
 
             for (i=0; i<MaxFieldNameLength; i++)
             {
-                V = 0; 
+                W = 0; V = 0;
                 for (int j=0; j<listFieldNameLength.Count; j++)
                 {
                     if (listFieldNameLength[j].Key == i)
@@ -617,7 +622,7 @@ namespace perfilexmllib
                 else if (value == "read-write")
                     mAccess = AccessType.AccessReadWrite;
                 else
-                    throw new PerfileXMLException (null, "Unknown access: " + access);
+                    throw new PerfileXMLException (null, "Unknown access: " + value);
             }
         }
 
@@ -747,8 +752,8 @@ namespace perfilexmllib
             Regex namePattern = new Regex (@"^.*[A-Za-z_]", RegexOptions.CultureInvariant);
             Match registerNamePouch = namePattern.Match (ShortName);
             Match otherRegisterNamePouch = namePattern.Match (other.ShortName);
-            Match registerLongNamePouch = namePattern.Match (mLongName);
-            Match otherLongRegisterNamePouch = namePattern.Match (other.mLongName);
+            Match registerLongNamePouch = namePattern.Match (mLongName ?? "");
+            Match otherLongRegisterNamePouch = namePattern.Match (other.mLongName ?? "");
             if (registerNamePouch.Value != otherRegisterNamePouch.Value)
                 return false;
             if (registerLongNamePouch.Value != otherLongRegisterNamePouch.Value)

@@ -307,6 +307,7 @@ namespace perfilexmllib
                     s1 = (string)mLongName;
                 }
                 string textOut = "\"" + ShortName + "," + s1 + "\" \"";
+                wr.WriteToPHOnly(textOut);
                 wr.WriteToPEROnly(textOut);
                 string[] mValuesLocal = mValuesCompiled;
                 if (mValuesLocal == null)
@@ -826,6 +827,7 @@ namespace perfilexmllib
     {
         [XmlIgnore]
         public string mDescription;
+        [XmlIgnore]
 	    public uint mValue;
 
         public FieldValuesEntry()

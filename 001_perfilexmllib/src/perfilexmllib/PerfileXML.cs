@@ -46,14 +46,13 @@ namespace perfilexmllib
 			mSvnHeader = (string)resources.GetObject("svnheader");
 			pheader = (string)resources.GetObject("pheader");
 
-			// Each date part calls DateTime.Now separately, so a run straddling a second, minute
-			// or day boundary can stamp mixed parts into the header.
+			// Every date part is read from the one moment taken for the year.
 			int year; DateTime year_DateTime__ = System.DateTime.Now; year = System.Convert.ToInt32(year_DateTime__.Year); pheader = pheader.Replace("<year>", year.ToString("0000"));
-			int month; DateTime month_DateTime__ = System.DateTime.Now; month = System.Convert.ToInt32(month_DateTime__.Month); pheader = pheader.Replace("<month>", month.ToString("00"));
-			int day; DateTime day_DateTime__ = System.DateTime.Now; day = System.Convert.ToInt32(day_DateTime__.Day); pheader = pheader.Replace("<day>", day.ToString("00"));
-			int hour; DateTime hour_DateTime__ = System.DateTime.Now; hour = System.Convert.ToInt32(hour_DateTime__.Hour); pheader = pheader.Replace("<hour>", hour.ToString("00"));
-			int minute; DateTime minute_DateTime__ = System.DateTime.Now; minute = System.Convert.ToInt32(minute_DateTime__.Minute); pheader = pheader.Replace("<minute>", minute.ToString("00"));
-			int second; DateTime second_DateTime__ = System.DateTime.Now; second = System.Convert.ToInt32(second_DateTime__.Second); pheader = pheader.Replace("<second>", second.ToString("00"));
+			int month; DateTime month_DateTime__ = year_DateTime__; month = System.Convert.ToInt32(month_DateTime__.Month); pheader = pheader.Replace("<month>", month.ToString("00"));
+			int day; DateTime day_DateTime__ = year_DateTime__; day = System.Convert.ToInt32(day_DateTime__.Day); pheader = pheader.Replace("<day>", day.ToString("00"));
+			int hour; DateTime hour_DateTime__ = year_DateTime__; hour = System.Convert.ToInt32(hour_DateTime__.Hour); pheader = pheader.Replace("<hour>", hour.ToString("00"));
+			int minute; DateTime minute_DateTime__ = year_DateTime__; minute = System.Convert.ToInt32(minute_DateTime__.Minute); pheader = pheader.Replace("<minute>", minute.ToString("00"));
+			int second; DateTime second_DateTime__ = year_DateTime__; second = System.Convert.ToInt32(second_DateTime__.Second); pheader = pheader.Replace("<second>", second.ToString("00"));
 
 			// Both headers start from the same dated template; the per-file header keeps the doc
 			// line while the menu header has it removed below.
