@@ -63,7 +63,7 @@ namespace tests
             string folder = PerfileDocuments.TempFolder();
             PerfileXML perfile = PerfileDocuments.Load(PerfileDocuments.Timer.Replace("<Slices Name=''>", "<Slices Name=''><Slice offset='0x0' size='1' access='read-write'><Registers><Register offset='0x0' size='1'><ShortName>BAD</ShortName><Fields><Field range='8:8'><ShortName>F</ShortName></Field></Fields></Register></Registers></Slice>"));
 
-            PerfileXMLException e = Assert.Throws<PerfileXMLException>(() => Compile(PerfileDocuments.Settings(folder), perfile));
+            Exception e = Assert.Throws<PerfileXMLException>(() => Compile(PerfileDocuments.Settings(folder), perfile));
             Assert.Equal("IPCore xml0: Field 'F' overlaps size of register 'BAD'", e.Message);
             Assert.Empty(Directory.GetFileSystemEntries(folder));
         }

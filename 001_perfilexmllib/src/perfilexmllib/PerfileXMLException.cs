@@ -10,15 +10,16 @@ namespace perfilexmllib
         /// </summary>
         public PerfileXMLException(Exception e, String m)
         {
-            Message = m; // set the info passed in
+            mMessage = m; // set the info passed in
             if (e != null && e.InnerException != null) // set the built in info
-                Message = Message + "{{" + e.InnerException.Message + "}}";
+                mMessage = mMessage + "{{" + e.InnerException.Message + "}}";
         }
 
         /// <summary>
-        /// This field hides Exception.Message, so code that reads the message through an Exception
-        /// reference does not see this text.
+        /// The composed text, also through an Exception reference.
         /// </summary>
-        public new String Message;
+        public override String Message { get { return mMessage; } }
+
+        private String mMessage;
     }
 }
