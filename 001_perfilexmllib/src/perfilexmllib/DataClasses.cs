@@ -4,7 +4,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using System.Runtime.InteropServices;
 
 #pragma warning disable CS0168
 #pragma warning disable CS3001
@@ -36,23 +35,21 @@ namespace perfilexmllib
         }
 
         // comparison operators
-        [return: MarshalAs (UnmanagedType.U1)]
         public Boolean Compare (Module another)
         {
             // compares the name and ignore the 0xnnnn at the end of the name
             Regex namePattern = new Regex (@"^.*[A-Za-z_]", RegexOptions.CultureInvariant);
             // The greedy pattern runs to the last letter or underscore, so trailing digits are
             // dropped. For example, "UART2" and "UART7" both reduce to "UART".
-            Match thisNamePouch = namePattern.Match (ShortName);
-            Match otherNamePouch = namePattern.Match (another.ShortName);
-            if (thisNamePouch.Value != otherNamePouch.Value)
+            Match thisNameMatch = namePattern.Match (ShortName);
+            Match otherNameMatch = namePattern.Match (another.ShortName);
+            if (thisNameMatch.Value != otherNameMatch.Value)
             {
                 return false;
             }
-            return CompareContents (another) == true ? true : false;
+            return CompareContents (another);
         }
 
-        [return: MarshalAs (UnmanagedType.U1)]
         public Boolean CompareContents (Module another)
         {
             // check empty or null modules
@@ -91,7 +88,6 @@ namespace perfilexmllib
 
                 if (d1.CompareWith (d2) == false)
                     return false;
-                thisSubModules = SubModules;
             }
             return true;
         }
@@ -107,11 +103,10 @@ namespace perfilexmllib
         }
 
         /// <summary>
-        /// The pointer arguments carry state between calls: the current and previous slice, the
-        /// repeat flag and the open index and offset lists. Callers must keep them alive across the
-        /// walk.
+        /// The ref arguments carry state between calls: the current and previous slice, the repeat
+        /// flag and the open index and offset lists.
         /// </summary>
-        unsafe public void setRepeatableInModules (PerfileXMLCompilationSettings settings, SubModule slices, SubModule* slice, string r_brackets, SubModule* previous_slice, List<string>* another_repeat_argument_index, Regex r_name, List<KeyValuePair<string, List<string>>> repeat_argument_index, List<KeyValuePair<string, List<string>>> repeat_argument_group_offset, List<string>* another_repeat_argument_group_offset, bool* is_repeat)
+        public void setRepeatableInModules (PerfileXMLCompilationSettings settings, SubModule slices, ref SubModule slice, string r_brackets, ref SubModule previous_slice, ref List<string> another_repeat_argument_index, Regex r_name, List<KeyValuePair<string, List<string>>> repeat_argument_index, List<KeyValuePair<string, List<string>>> repeat_argument_group_offset, ref List<string> another_repeat_argument_group_offset, ref bool is_repeat)
         {
             string first_offset = null;
 
@@ -120,52 +115,52 @@ namespace perfilexmllib
                 int numberOfItemsInSlices = slices.Items.Length;
                 // Only a slice list with at least two items can form a group, and the walk runs
                 // only while no repeat is already in progress.
-                if (numberOfItemsInSlices > 1 && !* is_repeat)
+                if (numberOfItemsInSlices > 1 && !is_repeat)
                 {
                     for (int i = 0; i < slices.Items.Length; i++)
                     {
                         if (slices.Items [i].GetType () == typeof (SubModule))
                         {
                             var item = (SubModule)slices.Items [i];
-                            *slice = item;
+                            slice = item;
 
                             // the name of module have numbers within brackets []
                             if (Regex.IsMatch (item.Name, r_brackets))
                             {
                                 // get the repeat group name, remove numbers within brackets []
-                                if (* previous_slice != null)
+                                if (previous_slice != null)
                                 {
                                     // if current repeat module has a name diferent from the last one or the length of args add to the last repeat group
-                                    if (((List<string>)(*another_repeat_argument_index)).Count > 19999 ||
-                                        r_name.Match(((SubModule)(*previous_slice)).Name).Value != r_name.Match(((SubModule)(*slice)).Name).Value)
+                                    if (another_repeat_argument_index.Count > 19999 ||
+                                        r_name.Match(previous_slice.Name).Value != r_name.Match(slice.Name).Value)
                                     {
                                         repeat_argument_index.Add (
                                             new KeyValuePair<string, List<string>>(
-                                                r_name.Match(((SubModule)(*previous_slice)).Name).Value,
-                                            *another_repeat_argument_index
+                                                r_name.Match(previous_slice.Name).Value,
+                                            another_repeat_argument_index
                                             )
                                         );
                                         repeat_argument_group_offset.Add (
                                             new KeyValuePair<string, List<string>>(
-                                                r_name.Match(((SubModule)(*previous_slice)).Name).Value,
-                                            *another_repeat_argument_group_offset
+                                                r_name.Match(previous_slice.Name).Value,
+                                            another_repeat_argument_group_offset
                                             )
                                         );
 
-                                        *another_repeat_argument_group_offset = new List<string>();
-                                        *another_repeat_argument_index = new List<string>();
+                                        another_repeat_argument_group_offset = new List<string>();
+                                        another_repeat_argument_index = new List<string>();
                                     }
                                 }
 
-                                *is_repeat = true;
-                                ((List<string>)(*another_repeat_argument_index)).Add(Regex.Match(((SubModule)(*slice)).Name, r_brackets).Groups["number"].Value);
+                                is_repeat = true;
+                                another_repeat_argument_index.Add(Regex.Match(slice.Name, r_brackets).Groups["number"].Value);
 
                                 // get offset between group and first repeat module
-                                for (int j = 0; j < ((SubModule)(*slice)).Items.Length; j++)
+                                for (int j = 0; j < slice.Items.Length; j++)
                                 {
-                                    if (((SubModule)(*slice)).Items[j].GetType() == typeof(SubModuleContainer))
+                                    if (slice.Items[j].GetType() == typeof(SubModuleContainer))
                                     {
-                                        SubModuleContainer submodule_slice = (SubModuleContainer)((SubModule)(*slice)).Items[j];
+                                        SubModuleContainer submodule_slice = (SubModuleContainer)slice.Items[j];
 
                                         if (first_offset == null)
                                         {
@@ -185,13 +180,13 @@ namespace perfilexmllib
                                             // offsets above Int32.MaxValue.
                                             int offset_digits = submodule_slice.offset.Length / 4 + (submodule_slice.offset.Length % 4 == 0 ? 0 : 1);
                                             string offset_format = string.Format("0x{{0:X{0}}}", offset_digits);
-                                            ((List<string>)(*another_repeat_argument_group_offset)).Add(string.Format(offset_format, offset_difference));
+                                            another_repeat_argument_group_offset.Add(string.Format(offset_format, offset_difference));
                                             break;
                                         }
                                     }
-                                    else if (((SubModule)(*slice)).Items[j].GetType() == typeof(SubModule))
+                                    else if (slice.Items[j].GetType() == typeof(SubModule))
                                     {
-                                        var submodule = (SubModule)((SubModule)(*slice)).Items[j];
+                                        var submodule = (SubModule)slice.Items[j];
                                         if (submodule.Items != null)
                                         {
 
@@ -209,27 +204,27 @@ namespace perfilexmllib
                                                 int offset_difference = Convert.ToInt32(subcontainer_new.offset, 16) - Convert.ToInt32(first_offset, 16);
                                                 int offset_digits = subcontainer_new.offset.Length / 4 + (subcontainer_new.offset.Length % 4 == 0 ? 0 : 1);
                                                 string offset_format = string.Format("0x{{0:X{0}}}", offset_digits);
-                                                ((List<string>)(*another_repeat_argument_group_offset)).Add(string.Format(offset_format, offset_difference));
+                                                another_repeat_argument_group_offset.Add(string.Format(offset_format, offset_difference));
                                                 break;
                                             }
                                         }
-                                        else if (*previous_slice != null)
+                                        else if (previous_slice != null)
                                         {
                                             repeat_argument_index.Add (
                                                 new KeyValuePair<string, List<string>>(
-                                                    r_name.Match(((SubModule)(*previous_slice)).Name).Value,
-                                                    *another_repeat_argument_index
+                                                    r_name.Match(previous_slice.Name).Value,
+                                                    another_repeat_argument_index
                                                 )
                                             );
                                             repeat_argument_group_offset.Add (
                                                 new KeyValuePair<string, List<string>>(
-                                                    r_name.Match(((SubModule)(*previous_slice)).Name).Value,
-                                                    *another_repeat_argument_group_offset
+                                                    r_name.Match(previous_slice.Name).Value,
+                                                    another_repeat_argument_group_offset
                                                 )
                                             );
 
-                                            *another_repeat_argument_group_offset = new List<string>();
-                                            *another_repeat_argument_index = new List<string>();
+                                            another_repeat_argument_group_offset = new List<string>();
+                                            another_repeat_argument_index = new List<string>();
                                         }
                                     }
                                 }
@@ -238,108 +233,108 @@ namespace perfilexmllib
                             else
                             {
                                 // last module was a repeat module
-                                if (*is_repeat)
+                                if (is_repeat)
                                 {
                                     // if is the first module or last repeat module is diferent from current slice that is not match to REGEX pattern, add the last group in repeat_argument_index
-                                    if (*previous_slice != null)
+                                    if (previous_slice != null)
                                     {
                                         // if current repeat module has a name diferent from the last one or the length of args add to the last repeat group
-                                        if (((List<string>)(*another_repeat_argument_index)).Count > 19999 ||
-                                            r_name.Match(((SubModule)(*previous_slice)).Name).Value != r_name.Match(((SubModule)(*slice)).Name).Value)
+                                        if (another_repeat_argument_index.Count > 19999 ||
+                                            r_name.Match(previous_slice.Name).Value != r_name.Match(slice.Name).Value)
                                         {
                                             repeat_argument_index.Add (
                                                 new KeyValuePair<string, List<string>> (
-                                                    r_name.Match(((SubModule)(*previous_slice)).Name).Value,
-                                                *another_repeat_argument_index
+                                                    r_name.Match(previous_slice.Name).Value,
+                                                another_repeat_argument_index
                                                 )
                                             );
                                             repeat_argument_group_offset.Add (
                                                 new KeyValuePair<string, List<string>>(
-                                                    r_name.Match(((SubModule)(*previous_slice)).Name).Value,
-                                                *another_repeat_argument_group_offset
+                                                    r_name.Match(previous_slice.Name).Value,
+                                                another_repeat_argument_group_offset
                                                 )
                                             );
 
-                                            *another_repeat_argument_group_offset = new List<string>();
-                                            *another_repeat_argument_index = new List<string>();
+                                            another_repeat_argument_group_offset = new List<string>();
+                                            another_repeat_argument_index = new List<string>();
                                         }
                                     }
                                 }
                                 // While no repeat has started, every named plain slice is stored
                                 // as its own entry. It carries the still-empty lists, which are
                                 // then replaced.
-                                if (!*is_repeat)
+                                if (!is_repeat)
                                 {
-                                    if (!string.IsNullOrEmpty(((SubModule)(*slice)).Name))
+                                    if (!string.IsNullOrEmpty(slice.Name))
                                     {
                                         repeat_argument_index.Add(
                                             new KeyValuePair<string, List<string>>(
-                                                r_name.Match(((SubModule)(*slice)).Name).Value,
-                                            *another_repeat_argument_index
+                                                r_name.Match(slice.Name).Value,
+                                            another_repeat_argument_index
                                             )
                                         );
                                         repeat_argument_group_offset.Add (
                                             new KeyValuePair<string, List<string>>(
-                                                r_name.Match(((SubModule)(*slice)).Name).Value,
-                                            *another_repeat_argument_group_offset
+                                                r_name.Match(slice.Name).Value,
+                                            another_repeat_argument_group_offset
                                             )
                                         );
 
-                                        *another_repeat_argument_group_offset = new List<string>();
-                                        *another_repeat_argument_index = new List<string>();
+                                        another_repeat_argument_group_offset = new List<string>();
+                                        another_repeat_argument_index = new List<string>();
                                     }
                                 }
                             }
 
                             // save previous slice value to compare with the next slice
-                            if (*is_repeat)
+                            if (is_repeat)
                             {
-                                *previous_slice = *slice;
+                                previous_slice = slice;
                             }
                         }
 
                     }
 
                     // last element of XML tree
-                    if (*is_repeat && !string.IsNullOrEmpty(((SubModule)(*slice)).Name))
+                    if (is_repeat && !string.IsNullOrEmpty(slice.Name))
                     {
                         repeat_argument_index.Add(
                             new KeyValuePair<string, List<string>>(
-                                r_name.Match(((SubModule)(*slice)).Name).Value,
-                            *another_repeat_argument_index
+                                r_name.Match(slice.Name).Value,
+                            another_repeat_argument_index
                             )
                         );
                         repeat_argument_group_offset.Add(
                             new KeyValuePair<string, List<string>>(
-                                r_name.Match(((SubModule)(*slice)).Name).Value,
-                            *another_repeat_argument_group_offset
+                                r_name.Match(slice.Name).Value,
+                            another_repeat_argument_group_offset
                             )
                         );
 
-                        *another_repeat_argument_group_offset = new List<string>();
-                        *another_repeat_argument_index = new List<string>();
+                        another_repeat_argument_group_offset = new List<string>();
+                        another_repeat_argument_index = new List<string>();
                     }
                 }
             }
 
             // add last repeat group
-            if (((List<string>)(*another_repeat_argument_index)).Count > 1 && *is_repeat)
+            if (another_repeat_argument_index.Count > 1 && is_repeat)
             {
                 repeat_argument_index.Add(
                     new KeyValuePair<string, List<string>>(
-                        r_name.Match(((SubModule)(*slice)).Name).Value,
-                        *another_repeat_argument_index
+                        r_name.Match(slice.Name).Value,
+                        another_repeat_argument_index
                     )
                 );
                 repeat_argument_group_offset.Add(
                     new KeyValuePair<string, List<string>>(
-                        r_name.Match(((SubModule)(*slice)).Name).Value,
-                        *another_repeat_argument_group_offset
+                        r_name.Match(slice.Name).Value,
+                        another_repeat_argument_group_offset
                     )
                 );
 
-                *another_repeat_argument_group_offset = new List<string>();
-                *another_repeat_argument_index = new List<string>();
+                another_repeat_argument_group_offset = new List<string>();
+                another_repeat_argument_index = new List<string>();
             }
         }
 
@@ -365,12 +360,12 @@ namespace perfilexmllib
                 }
             }
             int max_columns = 99 ;
-            int minSize = 180 - deep;
-            int MaxFieldNameLength = 0;
+            int maxRowWidth = 180 - deep;
+            int maxFieldCount = 0;
             List<KeyValuePair<int, int>> listFieldNameLength = new List<KeyValuePair<int, int>>();
             List<KeyValuePair<int, int>> listFieldValueBitCnt = new List<KeyValuePair<int, int>>();
 
-            int width1Column = MaxValueBitCnt + maxRegisterFields;
+            int rowWidth = MaxValueBitCnt + maxRegisterFields;
 
             // scan for lengths
             foreach (var subModule in subModuleContainer)
@@ -388,9 +383,9 @@ namespace perfilexmllib
                             var vlent = new KeyValuePair<int, int>(fieldNumber, field.mValuesMaxWidth);
                             listFieldValueBitCnt.Add(vlent);
                             fieldNumber++;
-                            // Despite its name, MaxFieldNameLength ends up as the largest field
-                            // count in any register, which is the number of column positions.
-                            MaxFieldNameLength = fieldNumber > MaxFieldNameLength ? MaxFieldNameLength = fieldNumber : MaxFieldNameLength;
+                            // The largest field count in any register is the number of column
+                            // positions.
+                            maxFieldCount = fieldNumber > maxFieldCount ? fieldNumber : maxFieldCount;
                         }
                 }
             }
@@ -400,7 +395,7 @@ namespace perfilexmllib
             int W=0, V=0;
             List<int> listColWidth = new List<int>();
 
-            for (i=0; i<MaxFieldNameLength; i++)
+            for (i=0; i<maxFieldCount; i++)
             {
                 W = 0; V = 0;
                 for (int j=0; j<listFieldNameLength.Count; j++)
@@ -422,8 +417,8 @@ namespace perfilexmllib
             listColWidth.Reverse();
             for (i=0; i<listColWidth.Count; i++)
             {
-                width1Column += listColWidth[i];
-                if ((width1Column > minSize) && (i < max_columns))
+                rowWidth += listColWidth[i];
+                if ((rowWidth > maxRowWidth) && (i < max_columns))
                 {
                     max_columns = i;
                     break;
@@ -463,7 +458,6 @@ namespace perfilexmllib
         {
             mRepeatable = true;
         }
-        [return: MarshalAs (UnmanagedType.U1)]
         public bool getRepeatable()
         {
             return mRepeatable;
@@ -474,7 +468,6 @@ namespace perfilexmllib
         /// same kind of item with equal contents. One null item array against a non-null one is
         /// unequal.
         /// </summary>
-        [return:MarshalAs(UnmanagedType.U1)]
         public Boolean CompareWith (SubModule other)
         {
             if (Items == null && other.Items == null)
@@ -534,7 +527,6 @@ namespace perfilexmllib
             sifElements = 0;
         }
 
-        [return:MarshalAs(UnmanagedType.U1)]
         public Boolean CompareWith (SubModuleContainer other)
         {
             // The access type and the registers in order are compared. Name, offset and size are
@@ -553,7 +545,6 @@ namespace perfilexmllib
                 Register s2 = other.registers.Items[i];
                 if (s1.CompareWith (s2) == false)
                     return false;
-                regs1 = registers.Items;
             }
             return true;
         }
@@ -578,8 +569,7 @@ namespace perfilexmllib
             {
                 // The offset is kept numerically and printed without padding in uppercase hex, so
                 // "0x0010" reads back as "0x10".
-                ulong loffset = mOffset;
-                return string.Format ("0x{0:X}", loffset);
+                return string.Format ("0x{0:X}", mOffset);
             }
             set
             {
@@ -631,8 +621,7 @@ namespace perfilexmllib
         {
             get
             {
-                uint lsize = mSize;
-                return lsize.ToString ();
+                return mSize.ToString ();
             }
             set
             {
@@ -662,8 +651,7 @@ namespace perfilexmllib
         {
             get
             {
-                ulong loffset = mOffset;
-                return string.Format("0x{0:X}", loffset);
+                return string.Format("0x{0:X}", mOffset);
             }
             set
             {
@@ -677,8 +665,7 @@ namespace perfilexmllib
         {
             get
             {
-                uint lsize = mSize;
-                return lsize.ToString();
+                return mSize.ToString();
             }
             set
             {
@@ -690,7 +677,6 @@ namespace perfilexmllib
         /// Registers must match in name, long name, offset and size. Their fields must match in
         /// count, in any order.
         /// </summary>
-        [return:MarshalAs(UnmanagedType.U1)]
         public Boolean CompareWith (Register other)
         {
             if (ShortName != other.ShortName)
@@ -746,17 +732,16 @@ namespace perfilexmllib
             return true;
         }
 
-        [return:MarshalAs(UnmanagedType.U1)]
         public bool compareWithForRepeat (Register other)
         {
             Regex namePattern = new Regex (@"^.*[A-Za-z_]", RegexOptions.CultureInvariant);
-            Match registerNamePouch = namePattern.Match (ShortName);
-            Match otherRegisterNamePouch = namePattern.Match (other.ShortName);
-            Match registerLongNamePouch = namePattern.Match (mLongName ?? "");
-            Match otherLongRegisterNamePouch = namePattern.Match (other.mLongName ?? "");
-            if (registerNamePouch.Value != otherRegisterNamePouch.Value)
+            Match registerNameMatch = namePattern.Match (ShortName);
+            Match otherRegisterNameMatch = namePattern.Match (other.ShortName);
+            Match registerLongNameMatch = namePattern.Match (mLongName ?? "");
+            Match otherLongRegisterNameMatch = namePattern.Match (other.mLongName ?? "");
+            if (registerNameMatch.Value != otherRegisterNameMatch.Value)
                 return false;
-            if (registerLongNamePouch.Value != otherLongRegisterNamePouch.Value)
+            if (registerLongNameMatch.Value != otherLongRegisterNameMatch.Value)
                 return false;
             if (mSize != other.mSize)
                 return false;
@@ -805,10 +790,9 @@ namespace perfilexmllib
             return true;
         }
 
-        [return:MarshalAs(UnmanagedType.U1)]
          public Boolean CanUseIncrement  ()
         {
-            return ShortName.Contains("[") ? true : false;
+            return ShortName.Contains("[");
         }
 
     }

@@ -15,7 +15,7 @@ namespace perfilexmllib
         /// first copy is the repeat head, written inside repeat ... repeat.end with the index as $1
         /// and the addresses as offsets from $2 (in_repeat).
         /// </summary>
-        unsafe public void CompileAndWriteSubModules(DoubleStreamWriter wr, SubModule slices, PerfileXMLCompilationSettings settings, StreamWriter PER, StreamWriter PH, string merged_modules_sif_condition, int deep, bool in_repeat = false, bool repeat_head = false, List<string> repeat_indexes = null, List<string> repeat_offsets = null)
+        public void CompileAndWriteSubModules(DoubleStreamWriter wr, SubModule slices, PerfileXMLCompilationSettings settings, StreamWriter PER, StreamWriter PH, string merged_modules_sif_condition, int deep, bool in_repeat = false, bool repeat_head = false, List<string> repeat_indexes = null, List<string> repeat_offsets = null)
         {
             string r_brackets = @"\[(?<number>[0-9]+)\]";
             Regex r_name = new Regex(@"^[^\[]*", RegexOptions.CultureInvariant);
@@ -42,7 +42,7 @@ namespace perfilexmllib
                 List<string> another_repeat_argument_index = new List<string>();
                 List<string> another_repeat_argument_group_offset = new List<string>();
                 bool is_repeat = false;
-                setRepeatableInModules(settings, slices, &slice, r_brackets, &previous_slice, &another_repeat_argument_index, r_name, repeat_argument_index, repeat_argument_group_offset, &another_repeat_argument_group_offset, &is_repeat);
+                setRepeatableInModules(settings, slices, ref slice, r_brackets, ref previous_slice, ref another_repeat_argument_index, r_name, repeat_argument_index, repeat_argument_group_offset, ref another_repeat_argument_group_offset, ref is_repeat);
             }
 
             if (slices.Items != null)
