@@ -167,7 +167,6 @@ namespace perfilexmllib
             { if (mRangeRegex == null) { mRangeRegex = new Regex("([0-9]+)[:]([0-9]+)"); } }
             mValuesMaxWidth = 0;
         }
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public bool CompareWith(Field other)
         {
             if (ShortName != other.ShortName)
@@ -209,12 +208,11 @@ namespace perfilexmllib
             // Value entries are compared as sets, in both directions and regardless of order.
             // Duplicates on one side can therefore still match a list of the same length with
             // different multiplicities.
-            FieldValues mValues = Values;
-            if (mValues == null && other.Values == null)
+            if (Values == null && other.Values == null)
             {
                 return true;
             }
-            else if (mValues == null || other.Values == null)
+            else if (Values == null || other.Values == null)
             {
                 return false;
             }
@@ -293,8 +291,7 @@ namespace perfilexmllib
             if (mEAccess == AccessType.RW_EventFld && mLowerRange == mUpperRange)
             {
                 wr.WriteIndent();
-                ushort bitPosition = mLowerRange;
-                string cmd1 = "eventfld" + size_postfix + " 0x00 " + bitPosition.ToString() + ". ";
+                string cmd1 = "eventfld" + size_postfix + " 0x00 " + mLowerRange.ToString() + ". ";
                 wr.WriteToPHOnly(cmd1);
                 wr.WriteToPEROnly(cmd1);
                 string s1;
@@ -304,13 +301,12 @@ namespace perfilexmllib
                 }
                 else
                 {
-                    s1 = (string)mLongName;
+                    s1 = mLongName;
                 }
                 string textOut = "\"" + ShortName + "," + s1 + "\" \"";
                 wr.WriteToPHOnly(textOut);
                 wr.WriteToPEROnly(textOut);
-                string[] mValuesLocal = mValuesCompiled;
-                if (mValuesLocal == null)
+                if (mValuesCompiled == null)
                 {
                     string val = "0,1";
                     wr.WriteToPHOnly(val);
@@ -318,13 +314,12 @@ namespace perfilexmllib
                 }
                 else
                 {
-                    values_joined = string.Join(",", mValuesLocal);
+                    values_joined = string.Join(",", mValuesCompiled);
                     // Commas inside the value names are replaced first, so the joined list can be
                     // split on commas again without ambiguity.
                     Utility.ReplaceCommasWithPlaceholder(ref values_joined);
-                    string val = values_joined;
                     wr.WriteToPHOnly(values_joined);
-                    wr.WriteToPEROnly(val);
+                    wr.WriteToPEROnly(values_joined);
                 }
                 string term = "\"";
                 wr.WriteToPHOnly(term);
@@ -332,8 +327,7 @@ namespace perfilexmllib
             }
             else
             {
-                string[] mValuesLocal = mValuesCompiled;
-                if (mValuesLocal == null)
+                if (mValuesCompiled == null)
                 {
                     // Byte count is derived from the bit span. For example, range 15:0 gives 16/8
                     // + 1 = 2 bytes, which is ".word". An explicit size suffix is written only
@@ -356,9 +350,7 @@ namespace perfilexmllib
                         size = size_postfix + " ";
                     }
                     wr.WriteIndent();
-                    ushort mUpper = mUpperRange;
-                    ushort mLower = mLowerRange;
-                    string cmd1 = "hexmask" + size + "0x00 " + mLower.ToString() + ".--" + mUpper.ToString() + ". 1. ";
+                    string cmd1 = "hexmask" + size + "0x00 " + mLowerRange.ToString() + ".--" + mUpperRange.ToString() + ". 1. ";
                     wr.WriteToPHOnly(cmd1);
                     wr.WriteToPEROnly(cmd1);
                     string s1;
@@ -368,20 +360,20 @@ namespace perfilexmllib
                     }
                     else
                     {
-                        s1 = (string)mLongName;
+                        s1 = mLongName;
                     }
                     string textOut = Utility.GetFirstSentenceFromString(s1, true);
                     // Description space is 254 characters minus the name length, so the quoted
                     // name and description stay within that bound.
-                    uint available_width = (uint)(254 - ShortName.Length);
-                    textOut = Utility.CutSentences(textOut, (int)available_width);
+                    int available_width = 254 - ShortName.Length;
+                    textOut = Utility.CutSentences(textOut, available_width);
                     string defOut = "\"" + ShortName + "," + textOut + "\"";
                     wr.WriteToPHOnly(defOut);
                     wr.WriteToPEROnly(defOut);
                 }
                 else
                 {
-                    string isntructionName = "bitfld";
+                    string instructionName = "bitfld";
                     // A field has 2^width possible values. If the compiled list length differs
                     // from that, as with parsed states on a field wider than 6 bits, the
                     // instruction becomes abitfld.
@@ -390,29 +382,26 @@ namespace perfilexmllib
                     // name.
                     if (mEModifiedWriteValues == ModifiedWriteValuesType.OneToClear)
                     {
-                        isntructionName = "eventfld";
+                        instructionName = "eventfld";
                     }
                     else if (mERGAccess == RGAccessType.Read_Only)
                     {
-                        isntructionName = "rbitfld";
+                        instructionName = "rbitfld";
                     }
-                    if (mValuesLocal.Length != numberOfStates)
+                    if (mValuesCompiled.Length != numberOfStates)
                     {
-                        isntructionName = "abitfld";
+                        instructionName = "abitfld";
                     }
                     wr.WriteIndent();
-                    ushort mUpper = mUpperRange;
-                    ushort mLower = mLowerRange;
-                    if (mUpper == mLower)
+                    if (mUpperRange == mLowerRange)
                     {
-                        ushort bitPosition = mLower;
-                        string cmd1 = isntructionName + size_postfix + " 0x00 " + bitPosition.ToString() + ". ";
+                        string cmd1 = instructionName + size_postfix + " 0x00 " + mLowerRange.ToString() + ". ";
                         wr.WriteToPHOnly(cmd1);
                         wr.WriteToPEROnly(cmd1);
                     }
                     else
                     {
-                        string cmd1 = isntructionName + size_postfix + " 0x00 " + mLower.ToString() + ".--" + mUpper.ToString() + ". ";
+                        string cmd1 = instructionName + size_postfix + " 0x00 " + mLowerRange.ToString() + ".--" + mUpperRange.ToString() + ". ";
                         wr.WriteToPHOnly(cmd1);
                         wr.WriteToPEROnly(cmd1);
                     }
@@ -423,19 +412,18 @@ namespace perfilexmllib
                     }
                     else
                     {
-                        s1 = (string)mLongName;
+                        s1 = mLongName;
                     }
                     string textOut = Utility.GetFirstSentenceFromString(s1, true);
-                    uint available_width = (uint)(254 - ShortName.Length);
-                    textOut = Utility.CutSentences(textOut, (int)available_width);
+                    int available_width = 254 - ShortName.Length;
+                    textOut = Utility.CutSentences(textOut, available_width);
                     string textLine = "\"" + ShortName + "," + textOut + "\" \"";
                     wr.WriteToPHOnly(textLine);
                     wr.WriteToPEROnly(textLine);
                     values_joined = string.Join(",", mValuesCompiled);
                     Utility.ReplaceCommasWithPlaceholder(ref values_joined);
-                    string defLine = values_joined;
                     wr.WriteToPHOnly(values_joined);
-                    wr.WriteToPEROnly(defLine);
+                    wr.WriteToPEROnly(values_joined);
                     string term = "\"";
                     wr.WriteToPHOnly(term);
                     wr.WriteToPEROnly(term);
@@ -480,9 +468,9 @@ namespace perfilexmllib
                 // The field's bit width is derived from the inclusive range. For example, range
                 // "7:4" gives 4 bits and one hex digit, and "12:0" gives 13 bits and four hex
                 // digits. The hex format string pads values to that many digits.
-                int numberOfStates = (1 + field.mUpperRange - field.mLowerRange);
-                int gearAdd = ((numberOfStates % 4 == 0) ? 0 : 1);
-                int hexDigits = (numberOfStates / 4) + gearAdd;
+                int bitWidth = (1 + field.mUpperRange - field.mLowerRange);
+                int partialDigit = ((bitWidth % 4 == 0) ? 0 : 1);
+                int hexDigits = (bitWidth / 4) + partialDigit;
                 string hexFormatString = string.Format("0x{{0:X{0}}}", hexDigits);
                 field.mValuesCompiled = null;
                 field.mValuesMaxWidth = 0;
@@ -499,7 +487,7 @@ namespace perfilexmllib
                     // to it does not reach mLongName.
                     if (Utility.DoesDescriptionContainStates(ref tmpLongName))
                     {
-                        parsedBitDescriptions = Utility.ExtractStatesFromDescription(field.mLongName, numberOfStates);
+                        parsedBitDescriptions = Utility.ExtractStatesFromDescription(field.mLongName, bitWidth);
                         if (parsedBitDescriptions.Count >= 2)
                         {
                             if (field.Values == null)
@@ -514,7 +502,7 @@ namespace perfilexmllib
                 // is 2^width strings and at most 64. Wider fields either keep the parsed
                 // description states or leave mValuesCompiled null, so Write emits a hexmask line
                 // for them.
-                if (numberOfStates <= 6)
+                if (bitWidth <= settings.maxBitfieldWidth)
                 {
                     if (copyToValues)
                     {
@@ -522,7 +510,7 @@ namespace perfilexmllib
                         // The states parsed from the description then overwrite the matching slots
                         // by key. A parsed key of 2^width or more would index past the end of this
                         // array.
-                        int bitRangeLength = (1 << numberOfStates);
+                        int bitRangeLength = (1 << bitWidth);
                         field.Values.Items = new FieldValuesEntry[bitRangeLength];
                         for (int i = 0; i < bitRangeLength; ++i)
                         {
@@ -537,7 +525,7 @@ namespace perfilexmllib
                             {
                                 case PerfileXMLCompilationSettings.BitFieldValuesFormat.Integer: value = state.Key.ToString(); break;
                                 case PerfileXMLCompilationSettings.BitFieldValuesFormat.Hexadecimal: value = string.Format(hexFormatString, state.Key); break;
-                                case PerfileXMLCompilationSettings.BitFieldValuesFormat.Binary: value = ConvertIntToBinaryString((int)state.Key, numberOfStates); break;
+                                case PerfileXMLCompilationSettings.BitFieldValuesFormat.Binary: value = ConvertIntToBinaryString((int)state.Key, bitWidth); break;
                                 default: break;
                             }
                             field.Values.Items[(int)state.Key].Description = value + ": " + state.Value;
@@ -550,7 +538,7 @@ namespace perfilexmllib
                         // FieldValuesEntry.CompareTo orders. With duplicate values, which matching
                         // entry is found is unspecified.
                         Array.Sort(field.Values.Items);
-                        uint numberOfValues = 1u << numberOfStates;
+                        uint numberOfValues = 1u << bitWidth;
                         field.mValuesCompiled = new string[numberOfValues];
                         // This reusable probe carries only mValue, because CompareTo looks at
                         // mValue alone.
@@ -587,9 +575,9 @@ namespace perfilexmllib
                                                     // and only the first sentence after it is kept. For
                                                     // example, "1: Enabled. More text" becomes "1:
                                                     // Enabled" before the cut to 50 characters.
-                                                    ulong colonIndex = (ulong)value.IndexOf(':');
-                                                    string prefix = value.Substring(0, (int)colonIndex);
-                                                    value = value.Substring((int)colonIndex + 1);
+                                                    int colonIndex = value.IndexOf(':');
+                                                    string prefix = value.Substring(0, colonIndex);
+                                                    value = value.Substring(colonIndex + 1);
                                                     value = Utility.GetFirstSentenceFromString(value, false);
                                                     value = prefix + ": " + value;
                                                 }
@@ -607,10 +595,10 @@ namespace perfilexmllib
                                 break;
                             case PerfileXMLCompilationSettings.BitFieldValuesFormat.Hexadecimal:
                                 {
-                                    int mod4 = ((numberOfStates % 4) == 0) ? 0 : 1;
+                                    int mod4 = ((bitWidth % 4) == 0) ? 0 : 1;
                                     // Hex width counts the "0x" prefix. For example, 5 bits gives
                                     // 2 digits plus 2, which is 4.
-                                    int hexLength = mod4 + (numberOfStates / 4) + 2;
+                                    int hexLength = mod4 + (bitWidth / 4) + 2;
                                     field.mValuesMaxWidth = 0;
                                     for (uint i = 0; i < numberOfValues; ++i)
                                     {
@@ -628,9 +616,9 @@ namespace perfilexmllib
                                                 string value = field.Values.Items[index].mDescription;
                                                 if (value.Contains(":"))
                                                 {
-                                                    ulong colonIndex = (ulong)value.IndexOf(':');
-                                                    string prefix = value.Substring(0, (int)colonIndex);
-                                                    value = value.Substring((int)colonIndex + 1);
+                                                    int colonIndex = value.IndexOf(':');
+                                                    string prefix = value.Substring(0, colonIndex);
+                                                    value = value.Substring(colonIndex + 1);
                                                     value = Utility.GetFirstSentenceFromString(value, false);
                                                     value = prefix + ": " + value;
                                                 }
@@ -658,17 +646,17 @@ namespace perfilexmllib
                                         {
                                             if (settings.DontUseFieldsValuesName)
                                             {
-                                                field.mValuesCompiled[i] = ConvertIntToBinaryString((int)i, numberOfStates);
-                                                field.mValuesMaxWidth = Math.Max(field.mValuesMaxWidth, numberOfStates);
+                                                field.mValuesCompiled[i] = ConvertIntToBinaryString((int)i, bitWidth);
+                                                field.mValuesMaxWidth = Math.Max(field.mValuesMaxWidth, bitWidth);
                                             }
                                             else
                                             {
                                                 string value = field.Values.Items[index].mDescription;
                                                 if (value.Contains(":"))
                                                 {
-                                                    ulong colonIndex = (ulong)value.IndexOf(':');
-                                                    string prefix = value.Substring(0, (int)colonIndex);
-                                                    value = value.Substring((int)colonIndex + 1);
+                                                    int colonIndex = value.IndexOf(':');
+                                                    string prefix = value.Substring(0, colonIndex);
+                                                    value = value.Substring(colonIndex + 1);
                                                     value = Utility.GetFirstSentenceFromString(value, false);
                                                     value = prefix + ": " + value;
                                                 }
@@ -679,8 +667,8 @@ namespace perfilexmllib
                                         }
                                         else
                                         {
-                                            field.mValuesCompiled[i] = ConvertIntToBinaryString((int)i, numberOfStates);
-                                            field.mValuesMaxWidth = Math.Max(field.mValuesMaxWidth, numberOfStates);
+                                            field.mValuesCompiled[i] = ConvertIntToBinaryString((int)i, bitWidth);
+                                            field.mValuesMaxWidth = Math.Max(field.mValuesMaxWidth, bitWidth);
                                         }
                                     }
                                 }
@@ -693,7 +681,7 @@ namespace perfilexmllib
                         // Without a Values table, every possible value still gets a slot, filled
                         // with empty strings or with the value itself formatted in the chosen
                         // radix.
-                        uint numberOfValues = 1u << numberOfStates;
+                        uint numberOfValues = 1u << bitWidth;
                         field.mValuesCompiled = new string[numberOfValues];
                         if (settings.leaveEmptyValuesInteadOfDefaultInBitFields)
                         {
@@ -720,8 +708,8 @@ namespace perfilexmllib
                                     break;
                                 case PerfileXMLCompilationSettings.BitFieldValuesFormat.Hexadecimal:
                                     {
-                                        int mod4 = ((numberOfStates % 4) == 0) ? 0 : 1;
-                                        field.mValuesMaxWidth = mod4 + (numberOfStates / 4) + 2;
+                                        int mod4 = ((bitWidth % 4) == 0) ? 0 : 1;
+                                        field.mValuesMaxWidth = mod4 + (bitWidth / 4) + 2;
                                         for (uint i = 0; i < numberOfValues; ++i)
                                         {
                                             field.mValuesCompiled[i] = string.Format(hexFormatString, i);
@@ -730,10 +718,10 @@ namespace perfilexmllib
                                     break;
                                 case PerfileXMLCompilationSettings.BitFieldValuesFormat.Binary:
                                     {
-                                        field.mValuesMaxWidth = numberOfStates;
+                                        field.mValuesMaxWidth = bitWidth;
                                         for (uint i = 0; i < numberOfValues; ++i)
                                         {
-                                            field.mValuesCompiled[i] = ConvertIntToBinaryString((int)i, numberOfStates);
+                                            field.mValuesCompiled[i] = ConvertIntToBinaryString((int)i, bitWidth);
                                         }
                                     }
                                     break;
@@ -756,7 +744,7 @@ namespace perfilexmllib
                         {
                             case PerfileXMLCompilationSettings.BitFieldValuesFormat.Integer: value = parsedBitDescriptions[i].Key.ToString(); break;
                             case PerfileXMLCompilationSettings.BitFieldValuesFormat.Hexadecimal: value = string.Format(hexFormatString, parsedBitDescriptions[i].Key); break;
-                            case PerfileXMLCompilationSettings.BitFieldValuesFormat.Binary: value = ConvertIntToBinaryString((int)parsedBitDescriptions[i].Key, numberOfStates); break;
+                            case PerfileXMLCompilationSettings.BitFieldValuesFormat.Binary: value = ConvertIntToBinaryString((int)parsedBitDescriptions[i].Key, bitWidth); break;
                             default: break;
                         }
                         // Each entry starts with the hex key, then "=" and the key in the chosen
@@ -765,22 +753,22 @@ namespace perfilexmllib
                         string firstColumn = string.Format(hexFormatString, parsedBitDescriptions[i].Key) + "=" + value + ": ";
                         string secondColumn = parsedBitDescriptions[i].Value;
                         secondColumn = Utility.GetFirstSentenceFromString(secondColumn, false);
-                        uint available_width = (uint)(50 - firstColumn.Length);
-                        secondColumn = Utility.CutSentences(secondColumn, (int)available_width);
+                        int available_width = 50 - firstColumn.Length;
+                        secondColumn = Utility.CutSentences(secondColumn, available_width);
                         field.mValuesCompiled[i] = firstColumn + secondColumn;
                     }
-                    int mod4 = ((numberOfStates % 4) == 0) ? 0 : 1;
+                    int mod4 = ((bitWidth % 4) == 0) ? 0 : 1;
                     // This width is the hex width with the "0x" prefix, not the length of the
                     // entries above.
-                    field.mValuesMaxWidth = (numberOfStates / 4) + mod4 + 2;
+                    field.mValuesMaxWidth = (bitWidth / 4) + mod4 + 2;
                 }
                 else
                 {
                     // A field with no listed values is given a width of two hex digits per byte it
                     // spans. For example, 12 bits needs 2 bytes, so the width is 4, and anything
                     // over 4 bytes gets 16.
-                    int mod8 = ((numberOfStates % 8) == 0) ? 0 : 1;
-                    int bytesNeeded = ((numberOfStates / 8) + mod8);
+                    int mod8 = ((bitWidth % 8) == 0) ? 0 : 1;
+                    int bytesNeeded = ((bitWidth / 8) + mod8);
                     switch (bytesNeeded)
                     {
                         case 1: field.mValuesMaxWidth = 2; break;
@@ -835,7 +823,6 @@ namespace perfilexmllib
 
         }
 
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public bool CompareWith(FieldValuesEntry other)
         {
             if (mValue != other.mValue)
@@ -859,7 +846,7 @@ namespace perfilexmllib
             set
             {
                 // Accepts only unsigned decimal text. Anything else throws during deserialization.
-                mValue = (uint)uint.Parse(value);
+                mValue = uint.Parse(value);
             }
         }
         [XmlElement("Description")]
