@@ -46,21 +46,18 @@ namespace perfilexmllib
 			mSvnHeader = (string)resources.GetObject("svnheader");
 			pheader = (string)resources.GetObject("pheader");
 
-			// Every date part is read from the one moment taken for the year.
-			int year; DateTime year_DateTime__ = System.DateTime.Now; year = System.Convert.ToInt32(year_DateTime__.Year); pheader = pheader.Replace("<year>", year.ToString("0000"));
-			int month; DateTime month_DateTime__ = year_DateTime__; month = System.Convert.ToInt32(month_DateTime__.Month); pheader = pheader.Replace("<month>", month.ToString("00"));
-			int day; DateTime day_DateTime__ = year_DateTime__; day = System.Convert.ToInt32(day_DateTime__.Day); pheader = pheader.Replace("<day>", day.ToString("00"));
-			int hour; DateTime hour_DateTime__ = year_DateTime__; hour = System.Convert.ToInt32(hour_DateTime__.Hour); pheader = pheader.Replace("<hour>", hour.ToString("00"));
-			int minute; DateTime minute_DateTime__ = year_DateTime__; minute = System.Convert.ToInt32(minute_DateTime__.Minute); pheader = pheader.Replace("<minute>", minute.ToString("00"));
-			int second; DateTime second_DateTime__ = year_DateTime__; second = System.Convert.ToInt32(second_DateTime__.Second); pheader = pheader.Replace("<second>", second.ToString("00"));
+			// Every date part is read from one moment.
+			DateTime now = DateTime.Now;
+			pheader = pheader.Replace("<year>", now.Year.ToString("0000"));
+			pheader = pheader.Replace("<month>", now.Month.ToString("00"));
+			pheader = pheader.Replace("<day>", now.Day.ToString("00"));
+			pheader = pheader.Replace("<hour>", now.Hour.ToString("00"));
+			pheader = pheader.Replace("<minute>", now.Minute.ToString("00"));
+			pheader = pheader.Replace("<second>", now.Second.ToString("00"));
 
 			// Both headers start from the same dated template; the per-file header keeps the doc
 			// line while the menu header has it removed below.
-			mPHeader = String.Copy(pheader);
-			mMHeader = String.Copy(pheader);
-			string pheader_with_pfilename = mPHeader.Replace("<pfilename>", System.Convert.ToString(file_name));
-			mPHeader = pheader_with_pfilename;
-			mPHeader = pheader_with_pfilename.Replace("<file_type>", "On-Chip Peripherals");
+			mPHeader = pheader.Replace("<pfilename>", file_name).Replace("<file_type>", "On-Chip Peripherals");
 
 			// Derives the menu file name from the per-file name: a leading "per" becomes "men",
 			// and the last two characters are replaced by ".m"; e.g. "perchip.ph" becomes
@@ -73,13 +70,10 @@ namespace perfilexmllib
 			file_name = file_name.Substring(0, file_name.Length - 2);
 			file_name = file_name.Insert(file_name.Length, ".m");
 
-			string mheader_with_pfilename = mMHeader.Replace("<pfilename>", System.Convert.ToString(file_name));
-			mMHeader = mheader_with_pfilename;
+			mMHeader = pheader.Replace("<pfilename>", file_name);
 			// Removal matches only a line ending in "\r\n"; a template saved with "\n" endings
 			// keeps the doc line in the menu header.
-			string tmp_header = mheader_with_pfilename.Replace("; @Doc: XML generated based on: <doc>\r\n", "");
-			mMHeader = tmp_header;
-			mMHeader = tmp_header.Replace("<file_type>", "Specific Menu");
+			mMHeader = mMHeader.Replace("; @Doc: XML generated based on: <doc>\r\n", "").Replace("<file_type>", "Specific Menu");
 
 
 			/**
@@ -883,12 +877,12 @@ namespace perfilexmllib
 					bool abbreviated = false;
 					// Entries in abbrev are pairs: even index holds the upper-case name, the next
 					// index holds the display label. A known name is replaced with its label.
-					for (int wtf = 0; wtf < abbrev.Length; wtf += 2)
+					for (int i = 0; i < abbrev.Length; i += 2)
 					{
-						if (subToCheck.Name.Equals(abbrev[wtf]))
+						if (subToCheck.Name.Equals(abbrev[i]))
 						{
-							Regex r = new Regex(abbrev[wtf]);
-							subToCheck.Name = r.Replace(subToCheck.Name, abbrev[wtf + 1]);
+							Regex r = new Regex(abbrev[i]);
+							subToCheck.Name = r.Replace(subToCheck.Name, abbrev[i + 1]);
 							abbreviated = true;
 							break;
 						}
@@ -969,8 +963,8 @@ namespace perfilexmllib
 					// ".."; if no space is found down to index 1, the cut falls at 47.
 					if (lbl.Length > 50)
 					{
-						uint maxOffset = 47;
-						while (lbl[(int)maxOffset] != ' ')
+						int maxOffset = 47;
+						while (lbl[maxOffset] != ' ')
 						{
 							maxOffset--;
 							if (maxOffset <= 1)
@@ -979,8 +973,8 @@ namespace perfilexmllib
 
 						maxOffset = (maxOffset == 1) ? 47 : maxOffset;
 
-						uint len = (uint)lbl.Length - maxOffset;
-						lbl = lbl.Remove((int)maxOffset, (int)len) + "..";
+						int len = lbl.Length - maxOffset;
+						lbl = lbl.Remove(maxOffset, len) + "..";
 					}
 
 					if (lbl.Length > 0 && match_name.Groups["ShortName"] != match_name.Groups["LongName"])
@@ -1050,21 +1044,21 @@ namespace perfilexmllib
 			if (skip_sub)
 			{
 				d = new string(' ', mDeep - 4);
-				string eofw = d + "endif" + "\n";
+				string endif_line = d + "endif" + "\n";
 				if (P_StreamWriter != null)
-					P_StreamWriter.Write(eofw);
+					P_StreamWriter.Write(endif_line);
 
 				if (PER_StreamWriter != null)
-					PER_StreamWriter.Write(eofw);
+					PER_StreamWriter.Write(endif_line);
 
 				mTreeDepth -= 4;
 				t = new string(' ', mTreeDepth);
-				string eofw2 = t + ")" + "\n";
+				string close_line = t + ")" + "\n";
 				if (M_StreamWriter != null)
-					M_StreamWriter.Write(eofw2);
+					M_StreamWriter.Write(close_line);
 
 				if (MEN_StreamWriter != null)
-					MEN_StreamWriter.Write(eofw2);
+					MEN_StreamWriter.Write(close_line);
 			}
 
 			if (P_StreamWriter != null)
@@ -1099,7 +1093,7 @@ namespace perfilexmllib
 				M_StreamWriter.Close();
 
 				// The finished ".m" file is passed on only after it has been flushed and closed.
-				Module1.au( Path.Combine( settings.outputPath, m_filename ) );
+				MenuFileFormatter.AlignMenuItems( Path.Combine( settings.outputPath, m_filename ) );
 			}
 		}
 
@@ -1117,13 +1111,13 @@ namespace perfilexmllib
 			SubSystemContainer item_tag;
 
 			string d = new string(' ', mDeep);
-			List<SubSystem> woap = new List<SubSystem>();
+			List<SubSystem> nested_subsystems = new List<SubSystem>();
 
-			string prev_short_name_no_number;
+			string item_short_name;
 			// Each entry groups containers that share a short name and identical module contents,
 			// paired with the merged, normalised condition of the group. Groups are kept in order
 			// of first appearance.
-			List<KeyValuePair<List<SubSystemContainer>, string>> consecutive_subs_except_last_subsubsub = new List<KeyValuePair<List<SubSystemContainer>, string>>();
+			List<KeyValuePair<List<SubSystemContainer>, string>> container_groups = new List<KeyValuePair<List<SubSystemContainer>, string>>();
 			List<string> short_names = new List<string>();
 			Dictionary<string, string> sif_cond_for_group = new Dictionary<string, string>();
 			string sif_cond_for_group_;
@@ -1136,7 +1130,7 @@ namespace perfilexmllib
 			{
 				if (sub.Items[i].GetType() == typeof(SubSystem))
 				{
-					woap.Add((SubSystem)sub.Items[i]);
+					nested_subsystems.Add((SubSystem)sub.Items[i]);
 				}
 				else if (sub.Items[i].GetType() == typeof(SubSystemContainer))
 				{
@@ -1144,38 +1138,38 @@ namespace perfilexmllib
 					item_tag.FindCorrespondingIPCore(mComponents);
 					if (!short_names.Contains(item_tag.ShortName))
 					{
-						prev_short_name_no_number = item_tag.ShortName;
-						short_names.Add(prev_short_name_no_number);
+						item_short_name = item_tag.ShortName;
+						short_names.Add(item_short_name);
 						long_name = item_tag.LongName;
 						sif_cond = item_tag.sifCondition;
 						sif_cond = sortAndRemoveDuplicatesFromSifCondition(sif_cond);
 						// Per short name, the union of all member conditions is kept in normalised
 						// form for the menu output. Dictionary.Add would throw on a repeat, so the
 						// else branch removes the entry and re-adds it.
-						sif_cond_for_group.Add(prev_short_name_no_number, sif_cond);
+						sif_cond_for_group.Add(item_short_name, sif_cond);
 					}
 					else
 					{
-						prev_short_name_no_number = item_tag.ShortName;
+						item_short_name = item_tag.ShortName;
 						sif_cond_for_group_ = null;
-						sif_cond_for_group.TryGetValue(prev_short_name_no_number, out sif_cond_for_group_);
+						sif_cond_for_group.TryGetValue(item_short_name, out sif_cond_for_group_);
 						sif_cond_for_group_ += "||" + (item_tag.sifCondition);
 						sif_cond_for_group_ = sortAndRemoveDuplicatesFromSifCondition(sif_cond_for_group_);
-						sif_cond_for_group.Remove(prev_short_name_no_number);
-						sif_cond_for_group.Add(prev_short_name_no_number, sif_cond_for_group_);
+						sif_cond_for_group.Remove(item_short_name);
+						sif_cond_for_group.Add(item_short_name, sif_cond_for_group_);
 					}
 
 					bool grouped = false;
-					for (int yyy = 0; yyy < consecutive_subs_except_last_subsubsub.Count; yyy++)
+					for (int g = 0; g < container_groups.Count; g++)
 					{
-						List<SubSystemContainer> to_sprawd = consecutive_subs_except_last_subsubsub[yyy].Key;
+						List<SubSystemContainer> group_members = container_groups[g].Key;
 						// Grouping compares module contents, so two instances sharing a short name
 						// but with different register maps become separate groups.
-						if ((item_tag.ShortName == to_sprawd[0].ShortName) && (item_tag.corresponding_module.CompareContents(to_sprawd[0].corresponding_module)))
+						if ((item_tag.ShortName == group_members[0].ShortName) && (item_tag.corresponding_module.CompareContents(group_members[0].corresponding_module)))
 						{
-							to_sprawd.Add(item_tag);
-							sif_cond = sortAndRemoveDuplicatesFromSifCondition(consecutive_subs_except_last_subsubsub[yyy].Value + "||" + (item_tag.sifCondition));
-							consecutive_subs_except_last_subsubsub[yyy] = new KeyValuePair<List<SubSystemContainer>, string>(to_sprawd, sif_cond);
+							group_members.Add(item_tag);
+							sif_cond = sortAndRemoveDuplicatesFromSifCondition(container_groups[g].Value + "||" + (item_tag.sifCondition));
+							container_groups[g] = new KeyValuePair<List<SubSystemContainer>, string>(group_members, sif_cond);
 							grouped = true;
 							break;
 						}
@@ -1186,7 +1180,7 @@ namespace perfilexmllib
 						List<SubSystemContainer> tmp_list = new List<SubSystemContainer>();
 						tmp_list.Add(item_tag);
 						sif_cond = sortAndRemoveDuplicatesFromSifCondition(item_tag.sifCondition);
-						consecutive_subs_except_last_subsubsub.Add(new KeyValuePair<List<SubSystemContainer>, string>(tmp_list, sif_cond));
+						container_groups.Add(new KeyValuePair<List<SubSystemContainer>, string>(tmp_list, sif_cond));
 					}
 				}
 				else
@@ -1194,9 +1188,9 @@ namespace perfilexmllib
 			}
 
 			// sort grouped subs by their conditions
-			for (int i = 0; i < consecutive_subs_except_last_subsubsub.Count; i++)
+			for (int i = 0; i < container_groups.Count; i++)
 			{
-				List<SubSystemContainer> grouped_subsystem_modules = consecutive_subs_except_last_subsubsub[i].Key;
+				List<SubSystemContainer> grouped_subsystem_modules = container_groups[i].Key;
 				// Bubble sort on raw condition strings with early exit. It keeps members in a
 				// stable order so the sif/elif chain and the repeat base lists line up.
 				for (int j = 0; j < grouped_subsystem_modules.Count - 1; j++)
@@ -1223,14 +1217,14 @@ namespace perfilexmllib
 				bool skip_sub = false;
 				for (int i = 0; i < short_names.Count; i++)
 				{
-					string texty2 = (short_names[i]);
+					string short_name = short_names[i];
 					bool open_if;
 					if (i != 0)
 					{
 						string previous = short_names[i - 1];
 						// A menu if block is closed when the previous name had its own condition
 						// and the current name's condition differs from it.
-						if ((sif_cond_for_group[previous] != last_parent_sif_cond) && (sif_cond_for_group[texty2] != sif_cond_for_group[previous]))
+						if ((sif_cond_for_group[previous] != last_parent_sif_cond) && (sif_cond_for_group[short_name] != sif_cond_for_group[previous]))
 						{
 							mDeep -= 4;
 							d = new string(' ', mDeep);
@@ -1239,17 +1233,17 @@ namespace perfilexmllib
 
 							skip_sub = false;
 						}
-						open_if = (sif_cond_for_group[texty2] != sif_cond_for_group[previous]) && (sif_cond_for_group[texty2] != last_parent_sif_cond);
+						open_if = (sif_cond_for_group[short_name] != sif_cond_for_group[previous]) && (sif_cond_for_group[short_name] != last_parent_sif_cond);
 					}
 					else
-						open_if = sif_cond_for_group[texty2] != last_parent_sif_cond;
+						open_if = sif_cond_for_group[short_name] != last_parent_sif_cond;
 
 					if (open_if)
 					{
-						texty = d + "if (" + sif_cond_for_group[texty2] + ")" + "\n";
-						string detw = d + "(" + "\n";
+						texty = d + "if (" + sif_cond_for_group[short_name] + ")" + "\n";
+						string open_line = d + "(" + "\n";
 						mMenLines.Add(texty);
-						mMenLines.Add(detw);
+						mMenLines.Add(open_line);
 
 						mDeep = mDeep + 4;
 						d = new string(' ', mDeep);
@@ -1264,8 +1258,8 @@ namespace perfilexmllib
 					{
 						if (long_name.Length > 50)
 						{
-							uint maxOffset = 47;
-							while (long_name[(int)maxOffset] != ' ')
+							int maxOffset = 47;
+							while (long_name[maxOffset] != ' ')
 							{
 								maxOffset--;
 								if (maxOffset <= 1)
@@ -1274,8 +1268,8 @@ namespace perfilexmllib
 
 							maxOffset = (maxOffset == 1) ? 47 : maxOffset;
 
-							uint len = (uint)long_name.Length - maxOffset;
-							lbl = ";" + long_name.Remove((int)maxOffset, (int)len) + "..";
+							int len = long_name.Length - maxOffset;
+							lbl = ";" + long_name.Remove(maxOffset, len) + "..";
 						}
 						else
 							lbl = ";" + long_name;
@@ -1294,9 +1288,9 @@ namespace perfilexmllib
 					// A trailing comma in the tree path means the item name must be appended to
 					// address the leaf tree.
 					if( treePath.Length > 0 && treePath[treePath.Length-1] == ',' )
-						texty = d + "menuitem \"" + texty2 + lbl + "\" \"per , \"\"" + treePath + texty2 + "\"\"" + menu_prefix + "\"\n";
+						texty = d + "menuitem \"" + short_name + lbl + "\" \"per , \"\"" + treePath + short_name + "\"\"" + menu_prefix + "\"\n";
 					else
-						texty = d + "menuitem \"" + texty2 + lbl + "\" \"per , \"\"" + treePath + "\"\"" + menu_prefix + "\"\n";
+						texty = d + "menuitem \"" + short_name + lbl + "\" \"per , \"\"" + treePath + "\"\"" + menu_prefix + "\"\n";
 					mMenLines.Add(texty);
 				}
 				if (skip_sub)
@@ -1309,22 +1303,22 @@ namespace perfilexmllib
 			}
 
 			bool show_sif_cond = true;
-			List<string> grupy;
+			List<string> parent_conditions;
 
 			// show_sif_cond stays true only when each group's conditions can be drawn from the
 			// parent's conditions without reuse. When it turns false, every group gets its own
 			// named tree.
-			grupy = explodeSifCondition(last_parent_sif_cond);
-			foreach (KeyValuePair<List<SubSystemContainer>, string> group in consecutive_subs_except_last_subsubsub)
+			parent_conditions = explodeSifCondition(last_parent_sif_cond);
+			foreach (KeyValuePair<List<SubSystemContainer>, string> group in container_groups)
 			{
-				foreach (string yes in explodeSifCondition(group.Value))
+				foreach (string condition in explodeSifCondition(group.Value))
 				{
-					if (!grupy.Contains(yes))
+					if (!parent_conditions.Contains(condition))
 					{
 						show_sif_cond = false;
 						break;
 					}
-					grupy.Remove(yes);
+					parent_conditions.Remove(condition);
 				}
 				if (!show_sif_cond)
 					break;
@@ -1333,10 +1327,10 @@ namespace perfilexmllib
 			Regex regex_has_characters_before = new Regex("^.*[A-Za-z_]", RegexOptions.CultureInvariant);
 
 			short_names = new List<string>();
-			for (int i = 0; i < consecutive_subs_except_last_subsubsub.Count; i++)
+			for (int i = 0; i < container_groups.Count; i++)
 			{
-				KeyValuePair<List<SubSystemContainer>, string> currenIPCoreGroup = consecutive_subs_except_last_subsubsub[i];
-				item_tag = currenIPCoreGroup.Key[0];
+				KeyValuePair<List<SubSystemContainer>, string> currentIPCoreGroup = container_groups[i];
+				item_tag = currentIPCoreGroup.Key[0];
 
 				if (item_tag.ShortName != null)
 					short_names.Add((item_tag.ShortName));
@@ -1349,34 +1343,34 @@ namespace perfilexmllib
 
 
 
-			List<string> file_names_per_subsystem_module = getFileNames(consecutive_subs_except_last_subsubsub);
+			List<string> file_names_per_subsystem_module = getFileNames(container_groups);
 			bool in_repeat = false;
 
 
-			for (int i = 0; i < consecutive_subs_except_last_subsubsub.Count; i++)
+			for (int i = 0; i < container_groups.Count; i++)
 			{
-				KeyValuePair<List<SubSystemContainer>, string> currentSubSysGroup = consecutive_subs_except_last_subsubsub[i];
+				KeyValuePair<List<SubSystemContainer>, string> currentSubSysGroup = container_groups[i];
 				item_tag = currentSubSysGroup.Key[0];
 
 				bool open_sif;
 				if (i != 0)
 				{
-					KeyValuePair<List<SubSystemContainer>, string> previos = consecutive_subs_except_last_subsubsub[i - 1];
-					if (previos.Value != last_parent_sif_cond)
+					KeyValuePair<List<SubSystemContainer>, string> previous_group = container_groups[i - 1];
+					if (previous_group.Value != last_parent_sif_cond)
 					{
-						if (currentSubSysGroup.Value != previos.Value)
+						if (currentSubSysGroup.Value != previous_group.Value)
 						{
 							deep -= 4;
 							t = new string(' ', deep);
-							string endifer = t + "endif" + "\n";
+							string endif_line = t + "endif" + "\n";
 							if (P != null)
-								P.Write(endifer);
+								P.Write(endif_line);
 
 							if (PER != null)
-								PER.Write(endifer);
+								PER.Write(endif_line);
 						}
 					}
-					open_sif = (currentSubSysGroup.Value != previos.Value) && (currentSubSysGroup.Value != last_parent_sif_cond);
+					open_sif = (currentSubSysGroup.Value != previous_group.Value) && (currentSubSysGroup.Value != last_parent_sif_cond);
 				}
 				else
 					open_sif = currentSubSysGroup.Value != last_parent_sif_cond;
@@ -1404,18 +1398,18 @@ namespace perfilexmllib
 					// A repeat run collects consecutive groups with the same name stem and include
 					// file, the same member count and matching member conditions. The run is
 					// capped at 16.
-					for (int j = i; j < consecutive_subs_except_last_subsubsub.Count; j++)
+					for (int j = i; j < container_groups.Count; j++)
 					{
 						if( ! ( (regex_has_characters_before.Match(short_names[j]).Value == common_module_name) && (file_names_per_subsystem_module[j] == file_names_per_subsystem_module[i]) ) )
 							break;
 
-						if (consecutive_subs_except_last_subsubsub[j].Key.Count != consecutive_subs_except_last_subsubsub[i].Key.Count)
+						if (container_groups[j].Key.Count != container_groups[i].Key.Count)
 							break;
 
 						bool same_conditions = true;
-						for (int ggg = 0; ggg < consecutive_subs_except_last_subsubsub[i].Key.Count; ggg++)
+						for (int member = 0; member < container_groups[i].Key.Count; member++)
 						{
-							if( sortAndRemoveDuplicatesFromSifCondition(consecutive_subs_except_last_subsubsub[i].Key[ggg].sifCondition) != sortAndRemoveDuplicatesFromSifCondition(consecutive_subs_except_last_subsubsub[j].Key[ggg].sifCondition) )
+							if( sortAndRemoveDuplicatesFromSifCondition(container_groups[i].Key[member].sifCondition) != sortAndRemoveDuplicatesFromSifCondition(container_groups[j].Key[member].sifCondition) )
 							{
 								same_conditions = false;
 								break;
@@ -1431,8 +1425,8 @@ namespace perfilexmllib
 
 						numbers.Add(short_names[j].Substring(common_module_name.Length));
 						List<string> bases = new List<string>();
-						for (int k = 0; k < consecutive_subs_except_last_subsubsub[j].Key.Count; k++)
-							bases.Add((consecutive_subs_except_last_subsubsub[j].Key[k].@base));
+						for (int k = 0; k < container_groups[j].Key.Count; k++)
+							bases.Add((container_groups[j].Key[k].@base));
 						bases_in_groups.Add(bases);
 					}
 
@@ -1503,10 +1497,10 @@ namespace perfilexmllib
 					t = new string(' ', deep);
 				}
 
-				bool sssssss = false;
-				for (int j = 0; j < consecutive_subs_except_last_subsubsub[i].Key.Count; j++)
+				bool has_member_sif = false;
+				for (int j = 0; j < container_groups[i].Key.Count; j++)
 				{
-					SubSystemContainer base_tag = consecutive_subs_except_last_subsubsub[i].Key[j];
+					SubSystemContainer base_tag = container_groups[i].Key[j];
 
 					conditional = sortAndRemoveDuplicatesFromSifCondition(base_tag.sifCondition);
 					texty = "";
@@ -1517,14 +1511,14 @@ namespace perfilexmllib
 						command = t + "base " + settings.memoryClassString + base_tag.@base + "\n";
 					// A member whose condition differs from the group's merged condition gets its
 					// own sif/elif branch. Its base line is indented one more level.
-					if (conditional != consecutive_subs_except_last_subsubsub[i].Value)
+					if (conditional != container_groups[i].Value)
 					{
 						if (j == 0)
 							texty = t + "sif " + conditional + "\n";
 						else
 							texty = t + "elif " + conditional + "\n";
 						command = "    " + command;
-						sssssss = true;
+						has_member_sif = true;
 					}
 
 					if (P != null)
@@ -1534,7 +1528,7 @@ namespace perfilexmllib
 						PER.Write(texty + command);
 				}
 
-				if (sssssss)
+				if (has_member_sif)
 				{
 					texty = t + "endif" + "\n";
 					if (P != null)
@@ -1560,9 +1554,7 @@ namespace perfilexmllib
 					P.Write(texty);
 
 
-				KeyValuePair<List<SubSystemContainer>, string> currentSubSysGroup__sd = consecutive_subs_except_last_subsubsub[i];
-				KeyValuePair<List<SubSystemContainer>, string> consecutive_subs_except_last_subsubsub_ = consecutive_subs_except_last_subsubsub[i];
-				item_tag.CompileAndWrite(consecutive_subs_except_last_subsubsub_.Key[0].corresponding_module, settings, PER, mSvnHeader, sub, deep, (file_names_per_subsystem_module[i]), (currentSubSysGroup__sd.Value));
+				item_tag.CompileAndWrite(container_groups[i].Key[0].corresponding_module, settings, PER, mSvnHeader, sub, deep, file_names_per_subsystem_module[i], container_groups[i].Value);
 
 				if (!show_sif_cond)
 				{
@@ -1593,7 +1585,7 @@ namespace perfilexmllib
 
 			// Closes the sif still open from the last group when its condition differed from the
 			// parent's.
-			if ((consecutive_subs_except_last_subsubsub.Count > 0) && (consecutive_subs_except_last_subsubsub[consecutive_subs_except_last_subsubsub.Count - 1].Value != last_parent_sif_cond))
+			if ((container_groups.Count > 0) && (container_groups[container_groups.Count - 1].Value != last_parent_sif_cond))
 			{
 				deep = deep - 4;
 				t = new string(' ', deep);
@@ -1606,7 +1598,7 @@ namespace perfilexmllib
 					PER.Write(texty);
 			}
 
-			foreach (SubSystem item in woap)
+			foreach (SubSystem item in nested_subsystems)
 			{
 				bool hasToOpenTree = CanOpenTree_CompileAndWriteSubSystem(item.Name, item);
 
@@ -1679,7 +1671,6 @@ namespace perfilexmllib
 		 */
 		public bool CanOpenTree_CompileAndWriteSubSystem(string previousTreeName, SubSystem sub)
 		{
-			bool men = true;
 			// A tree can open unless this level has exactly one item and that item carries the
 			// tree's own name, which would just repeat it. More than one item always allows
 			// opening.
@@ -1701,7 +1692,7 @@ namespace perfilexmllib
 					}
 				}
 			}
-			return men;
+			return true;
 		}
 
 
@@ -1717,15 +1708,13 @@ namespace perfilexmllib
 			// Starting from "" means a leading empty entry could never be kept, but empty entries
 			// are already removed by the split.
 			string last = "";
-			string now;
 			foreach (string cond in parsed)
 			{
-				now = cond;
-				if (now != last)
+			if (cond != last)
 				{
-					new_parsed.Add(now);
-					last = now;
-				}
+				new_parsed.Add(cond);
+				last = cond;
+					}
 			}
 
 			string result = "";
