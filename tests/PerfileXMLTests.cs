@@ -101,7 +101,7 @@ namespace tests
             string menu = Path.Combine(PerfileDocuments.TempFolder(), "menchip.m");
             File.WriteAllText(menu, "\t\tmenuitem \"ABCDEFGH\" \"per , x\"\nmenuitem \"A\" \"per , y\"\n");
 
-            Module1.au(menu);
+            MenuFileFormatter.AlignMenuItems(menu);
 
             string[] lines = File.ReadAllLines(menu);
             Assert.Equal(32, lines[0].IndexOf("\"per"));

@@ -5,13 +5,13 @@ using System.IO;
 /// Rewrites a menu file in place so that the quoted command after each "menuitem" name starts in
 /// one shared column.
 /// </summary>
-internal static class MenuFileFormatter
+public static class MenuFileFormatter
 {
     /// <summary>
     /// Expects a path that contains a '/' or '\' separator; the temp file is placed in that same
     /// directory.
     /// </summary>
-    internal static void AlignMenuItems(string mfile_name_path)
+    public static void AlignMenuItems(string mfile_name_path)
     {
         int i;
         string thisLine;

@@ -16,6 +16,12 @@ namespace svdtoxmllib
     /// </summary>
     class TopArchitecture
     {
+        /// <summary>
+        /// The number of lines that the loader puts ahead of a file's own text before it validates
+        /// it. It puts none, so warning line numbers stay as they are.
+        /// </summary>
+        private const int PrependedLineCount = 0;
+
         public List<string> messageQueueInternal;
         public System.Threading.Mutex messageQueueMutexInternal;
 
@@ -1319,7 +1325,7 @@ namespace svdtoxmllib
             System.Threading.Mutex MutexInternal = messageQueueMutexInternal;
             List<String> messageQueue = messageQueueInternal;
 
-            string tmp = "Warning (" + (e.LineNumber - Module1.l) + ", " + e.LinePosition + ") in " + e.SourceUri + ": " + args.Message;
+            string tmp = "Warning (" + (e.LineNumber - PrependedLineCount) + ", " + e.LinePosition + ") in " + e.SourceUri + ": " + args.Message;
 
             if (MutexInternal != null && messageQueue != null)
             {
