@@ -22,8 +22,8 @@ public static class MenuFileFormatter
         int startpos_id;
         int max_id_size;
         string id;
-        int current_id_size;
-        int a;
+        int tab_count;
+        int column;
         int w;
         // Backslashes become '/' so that LastIndexOf finds the directory part on either separator
         // style.
@@ -35,15 +35,15 @@ public static class MenuFileFormatter
         System.IO.FileStream fs1 = new System.IO.FileStream(m_tmp_file_name_path, System.IO.FileMode.Create);
         sw_m_tmp = new System.IO.StreamWriter(fs1);
         System.IO.FileStream fs3 = new System.IO.FileStream(mfile_name_path, System.IO.FileMode.Open);
-        System.IO.StreamReader sw3 = new System.IO.StreamReader(fs3);
+        System.IO.StreamReader first_pass_reader = new System.IO.StreamReader(fs3);
         max_id_size = 0;
         // The first pass only measures. It finds the widest "menuitem "name"" prefix, counting the
         // characters up to and including the closing quote of the name.
-        if (sw3.Peek() >= 0)
+        if (first_pass_reader.Peek() >= 0)
         {
             do
             {
-                thisLine = sw3.ReadLine();
+                thisLine = first_pass_reader.ReadLine();
                 spaceschar = 0;
                 if (!string.IsNullOrEmpty(thisLine))
                 {
@@ -75,29 +75,28 @@ public static class MenuFileFormatter
                             spaceschar += 1;
                             // A tab counts as the four spaces that the second pass writes for it.
                             spaceschar += (thisLine.Substring(0, spaceschar).Split('\t').Length - 1) * 3;
-                            current_id_size = (spaceschar > max_id_size) ? spaceschar : max_id_size;
-                            max_id_size = current_id_size;
+                            max_id_size = (spaceschar > max_id_size) ? spaceschar : max_id_size;
                         }
                     }
                 }
             }
-            while (sw3.Peek() >= 0);
+            while (first_pass_reader.Peek() >= 0);
         }
         // The target column is the widest prefix plus at least three spaces, rounded up to a
         // multiple of four. For example, a widest prefix of 21 gives 24, and 25 gives 28.
-        a = max_id_size + 3;
-        if (a % 4 != 0)
+        column = max_id_size + 3;
+        if (column % 4 != 0)
         {
             do
             {
-                a++;
-            } while (a % 4 != 0);
+                column++;
+            } while (column % 4 != 0);
         }
         // The first reader has consumed the stream, so it is rewound and read again with a fresh
         // reader.
         fs3.Position = 0;
-        System.IO.StreamReader sw5 = new System.IO.StreamReader(fs3);
-        if (sw5.Peek() >= 0)
+        System.IO.StreamReader second_pass_reader = new System.IO.StreamReader(fs3);
+        if (second_pass_reader.Peek() >= 0)
         {
             string id2;
             int new_line_len;
@@ -105,7 +104,7 @@ public static class MenuFileFormatter
             bool has_command;
             do
             {
-                thisLine = sw5.ReadLine();
+                thisLine = second_pass_reader.ReadLine();
                 spaceschar = 0;
                 written = false;
                 if (!string.IsNullOrEmpty(thisLine))
@@ -132,10 +131,10 @@ public static class MenuFileFormatter
                                 while (thisLine[spaceschar] != '"');
                             }
                             spaceschar += 1;
-                            current_id_size = 0;
+                            tab_count = 0;
                             i = 0;
                             // The prefix is copied with every tab expanded to four spaces, and
-                            // current_id_size counts the tabs.
+                            // tab_count counts the tabs.
                             new_line = thisLine.Substring(0, spaceschar);
                             if (0 < spaceschar)
                             {
@@ -144,7 +143,7 @@ public static class MenuFileFormatter
                                     if ((new_line[i] == '\t'))
                                     {
                                         sw_m_tmp.Write("    ");
-                                        current_id_size += 1;
+                                        tab_count += 1;
                                     }
                                     else
                                     {
@@ -178,9 +177,9 @@ public static class MenuFileFormatter
                             else
                             {
                                 // Each tab has widened the prefix by three, so that amount is
-                                // subtracted to land on column a. If the result is zero or
+                                // subtracted to land on that column. If the result is zero or
                                 // negative, no padding is written.
-                                w = a - current_id_size * 3 - spaceschar;
+                                w = column - tab_count * 3 - spaceschar;
                                 while (w > 0)
                                 {
                                     sw_m_tmp.Write(" ");
@@ -212,7 +211,7 @@ public static class MenuFileFormatter
                     sw_m_tmp.WriteLine("");
                 }
                 sw_m_tmp.Flush();
-            } while (sw5.Peek() >= 0);
+            } while (second_pass_reader.Peek() >= 0);
         }
         // Name is read before Close, and the temp file must be closed before File.Replace can move
         // it.
@@ -220,7 +219,7 @@ public static class MenuFileFormatter
         name_m_tmp = fs1.Name.Replace('\\', '/');
         sw_m_tmp.Close();
         m_file_name_path = fs3.Name.Replace('\\', '/');
-        sw5.Close();
+        second_pass_reader.Close();
         // The backup name places ".txt" before the extension and then drops the last two
         // characters. For example, "menu.m" becomes "menu.txt".
         m_file_txt_name_path = m_file_name_path.Insert(m_file_name_path.LastIndexOf("."), ".txt");
