@@ -29,8 +29,7 @@ namespace perfilexmllib
         /// </summary>
         public String AddAddresses (String left, String right)
         {
-            UInt64 lsum = 0;
-            lsum = UInt64.Parse (left.Substring (2), NumberStyles.HexNumber) + UInt64.Parse (right.Substring (2), NumberStyles.HexNumber);
+            UInt64 lsum = UInt64.Parse (left.Substring (2), NumberStyles.HexNumber) + UInt64.Parse (right.Substring (2), NumberStyles.HexNumber);
             return string.Format ("0x{0:X}", lsum);
         }
 

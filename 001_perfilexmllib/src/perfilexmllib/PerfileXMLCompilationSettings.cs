@@ -188,8 +188,7 @@ namespace perfilexmllib
             createPER = true;
             createPandPHs = true;
 
-            string emptyStr = "";
-            memoryClass = emptyStr;
+            memoryClass = "";
             leaveEmptyValuesInteadOfDefaultInBitFields = false;
             DontUseFieldsValuesName = false;
             openNestedTrees = false;
@@ -206,7 +205,7 @@ namespace perfilexmllib
             
             bitfieldValuesFormat = BitFieldValuesFormat.Integer;
 
-            module_name = emptyStr;
+            module_name = "";
             inputsSize = 1;
         }
 
