@@ -1710,11 +1710,11 @@ namespace perfilexmllib
 			string last = "";
 			foreach (string cond in parsed)
 			{
-			if (cond != last)
+				if (cond != last)
 				{
-				new_parsed.Add(cond);
-				last = cond;
-					}
+					new_parsed.Add(cond);
+					last = cond;
+				}
 			}
 
 			string result = "";
