@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml;
 using System.Xml.Schema;
@@ -78,10 +77,6 @@ namespace svdtoxmllib
             CheckAndUpdateRegistersSizes();
         }
 
-        /// <summary>
-        /// The return value is marshalled as one byte for unmanaged callers.
-        /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool FilterInstances(Peripherals subsystem, string requestor)
         {
             // This returns true when the subsystem has no list or would be left empty, which marks
@@ -201,7 +196,7 @@ namespace svdtoxmllib
                                     foreach (DictionaryEntry entry in clusters_with_derivatedElements)
                                     {
                                         int key = (int)entry.Key;
-                                        string valueee = (string)entry.Value;
+                                        string source_name = (string)entry.Value;
 
                                         int clusteriter = 0;
                                         try
@@ -209,7 +204,7 @@ namespace svdtoxmllib
                                             // A name missing from the table yields null, and
                                             // unboxing it throws. The catch turns that into a
                                             // warning.
-                                            clusteriter = (int)clusterHashTable[valueee];
+                                            clusteriter = (int)clusterHashTable[source_name];
                                             if (peripheral.m_registers.m_cluster[key].m_register == null)
                                             {
                                                 peripheral.m_registers.m_cluster[key].m_register = peripheral.m_registers.m_cluster[clusteriter].m_register;
@@ -217,7 +212,7 @@ namespace svdtoxmllib
                                         }
                                         catch (Exception)
                                         {
-                                            this.SendMessage("Warning (Peripheral: '" + peripheral.m_name + "', Cluster: '" + peripheral.m_registers.m_cluster[key].m_name + "'): " + "Cluster is claimed to be derived from cluster '" + valueee + "' but cluster '" + valueee + "' cannot be found", this.messageQueueInternal, this.messageQueueMutexInternal);
+                                            this.SendMessage("Warning (Peripheral: '" + peripheral.m_name + "', Cluster: '" + peripheral.m_registers.m_cluster[key].m_name + "'): " + "Cluster is claimed to be derived from cluster '" + source_name + "' but cluster '" + source_name + "' cannot be found", this.messageQueueInternal, this.messageQueueMutexInternal);
                                         }
                                     }
 
@@ -272,12 +267,11 @@ namespace svdtoxmllib
                         {
                             // This does the same work as SendMessage, inline. The warning is
                             // dropped when the queue or the mutex is null.
-                            System.Threading.Mutex MutexInternal = messageQueueMutexInternal;
-                            if (MutexInternal != null && this.messageQueueInternal != null)
+                            if (messageQueueMutexInternal != null && this.messageQueueInternal != null)
                             {
-                                MutexInternal.WaitOne();
+                                messageQueueMutexInternal.WaitOne();
                                 this.messageQueueInternal.Add("Warning (Peripheral: '" + m_Top.m_peripherals.m_peripheral[element_to_be_inherited].m_name + "'): " + "Peripheral is claimed to be derived from peripheral '" + derived_from + "' but peripheral '" + derived_from + "' cannot be found");
-                                MutexInternal.ReleaseMutex();
+                                messageQueueMutexInternal.ReleaseMutex();
                             }
                         }
                     }
@@ -751,18 +745,17 @@ namespace svdtoxmllib
                     // one.
                     if (m_settings.special_element_list[number].module.ToLower() == moduleName.ToLower() && name.ToLower() == m_settings.special_element_list[number].name.ToLower())
                     {
-                        // Only the first character of new_type, lowercased, is used. It is
-                        // compared as a character code, and any other character leaves the access
-                        // type unchanged.
+                        // Only the first character of new_type, lowercased, is used. Any other
+                        // character than h or w leaves the access type unchanged.
                         int type = m_settings.special_element_list[number].new_type.ToLower().Substring(0, 1).ToCharArray()[0];
                         switch (type)
                         {
-                            case 104:
+                            case 'h':
                                 _register.m_e_access = Register.AccessType.Hidden;
 
                                 break;
 
-                            case 119:
+                            case 'w':
                                 _register.m_e_access = Register.AccessType.WriteOnly;
                                 break;
                         }
@@ -811,7 +804,7 @@ namespace svdtoxmllib
                             {
                                 // Any '-' in dimIndex selects the range form "a-b". Otherwise the
                                 // string is treated as a comma list such as "A,B,C".
-                                if (dimIndex[indexIterator] == (int)'-')
+                                if (dimIndex[indexIterator] == '-')
                                 {
                                     delimiter = "-";
                                     delimiterChars = delimiter.ToCharArray();
@@ -835,8 +828,7 @@ namespace svdtoxmllib
 
                                 for (int i = Convert.ToInt32(words[0]); i <= Convert.ToInt32(words[1]); i++)
                                 {
-                                    int n = i;
-                                    indizes[i - Convert.ToInt32(words[0])] = n.ToString();
+                                    indizes[i - Convert.ToInt32(words[0])] = i.ToString();
                                 }
                             }
                         }
@@ -909,10 +901,9 @@ namespace svdtoxmllib
                             // All copies share one fields container. The reassignment below
                             // replaces its field list on every pass. Fields produced by
                             // GenerateNewFields carry no dim, so later passes keep them unchanged.
-                            var fields = _register.m_fields;
-                            if (fields != null)
+                            if (_register.m_fields != null)
                             {
-                                _newRegister.m_fields = fields;
+                                _newRegister.m_fields = _register.m_fields;
                             }
 
                             if (_register.m_readAction != null)
@@ -1024,10 +1015,9 @@ namespace svdtoxmllib
                                 }
                             }
 
-                            var field = _register.m_fields;
-                            if (field != null)
+                            if (_register.m_fields != null)
                             {
-                                _newRegister.m_fields.m_field = GenerateNewFields(field.m_field);
+                                _newRegister.m_fields.m_field = GenerateNewFields(_register.m_fields.m_field);
                             }
 
                             output.Add(_newRegister);
@@ -1037,10 +1027,9 @@ namespace svdtoxmllib
                 }
                 else
                 {
-                    var field = _register.m_fields;
-                    if (field != null)
+                    if (_register.m_fields != null)
                     {
-                        _register.m_fields.m_field = GenerateNewFields(field.m_field);
+                        _register.m_fields.m_field = GenerateNewFields(_register.m_fields.m_field);
                         output.Add(_register);
                     }
                     else
@@ -1081,7 +1070,7 @@ namespace svdtoxmllib
                         dimIndex = dimIndex.Trim();
                         for (int indexIterator = 0; indexIterator < dimIndex.Length; indexIterator++)
                         {
-                            if (dimIndex[indexIterator] == (int)'-')
+                            if (dimIndex[indexIterator] == '-')
                             {
                                 delimiter = "-";
                                 delimiterChars = delimiter.ToCharArray();
@@ -1104,8 +1093,7 @@ namespace svdtoxmllib
 
                             for (int i = Convert.ToInt32(words[0]); i <= Convert.ToInt32(words[1]); i++)
                             {
-                                int n = i;
-                                indizes[i - Convert.ToInt32(words[0])] = n.ToString();
+                                indizes[i - Convert.ToInt32(words[0])] = i.ToString();
                             }
                         }
                     }
@@ -1182,10 +1170,9 @@ namespace svdtoxmllib
                                 newField.m_description = descriptions[0] + i1.ToString();
                             }
 
-                            var et = field.m_enumeratedValues;
-                            if (et != null)
+                            if (field.m_enumeratedValues != null)
                             {
-                                newField.m_enumeratedValues = et;
+                                newField.m_enumeratedValues = field.m_enumeratedValues;
                             }
                         }
                         else
@@ -1322,16 +1309,13 @@ namespace svdtoxmllib
                 throw args.Exception;
             }
 
-            System.Threading.Mutex MutexInternal = messageQueueMutexInternal;
-            List<String> messageQueue = messageQueueInternal;
+            string warning = "Warning (" + (e.LineNumber - PrependedLineCount) + ", " + e.LinePosition + ") in " + e.SourceUri + ": " + args.Message;
 
-            string tmp = "Warning (" + (e.LineNumber - PrependedLineCount) + ", " + e.LinePosition + ") in " + e.SourceUri + ": " + args.Message;
-
-            if (MutexInternal != null && messageQueue != null)
+            if (messageQueueMutexInternal != null && messageQueueInternal != null)
             {
-                MutexInternal.WaitOne();
-                messageQueue.Add(tmp);
-                MutexInternal.ReleaseMutex();
+                messageQueueMutexInternal.WaitOne();
+                messageQueueInternal.Add(warning);
+                messageQueueMutexInternal.ReleaseMutex();
             }
         }
     }//end class
