@@ -65,9 +65,8 @@ namespace svdtoxmllib
 			{
 			// Both placeholder forms get the same decimal index text.
 			var i2 = i.ToString();
-			var i3 = i2;
 			
-			a_cluster.m_name = m_name.Replace("%s",i2).Replace("%S",i3);
+			a_cluster.m_name = m_name.Replace("%s",i2).Replace("%S",i2);
 			}
 
 		    foreach (var reg in m_register)
@@ -76,10 +75,10 @@ namespace svdtoxmllib
 			// The address is element stride times index plus register offset plus cluster offset.
 			// For example, with dimIncrement 0x20, index 2, register offset 0x4 and cluster offset
 			// 0x100, the result is 0x144. In this top-level loop parentOffset is not added.
-			var x  = (int)(m_i_dimIncrement * i + reg.m_i_offset + m_i_offset);
+			var offset = (int)(m_i_dimIncrement * i + reg.m_i_offset + m_i_offset);
 			// Convert.ToString with base 16 gives lower-case hex digits with no padding. The
 			// addressOffset getter uses upper-case instead.
-			a_reg.m_offset  = "0x" +Convert.ToString(x,16);
+			a_reg.m_offset  = "0x" +Convert.ToString(offset,16);
 
 			// The fields list is shared by reference with the source register, not copied.
 			a_reg.m_fields   = reg.m_fields;
@@ -104,9 +103,8 @@ namespace svdtoxmllib
 			    else
 				{
 				var k2 = k.ToString();
-				var k3 = k2;
 			    
-				b_cluster.m_name = cluster.m_name.Replace("%s",k2).Replace("%S",k3);
+				b_cluster.m_name = cluster.m_name.Replace("%s",k2).Replace("%S",k2);
 				}
 
 			    foreach (var reg in cluster.m_register)
@@ -144,9 +142,9 @@ namespace svdtoxmllib
 		// holder's clusters replace the children, so they stay one level below this cluster.
 		if (m_cluster != null)
 		    {
-		    var m_cluster_1 = new Cluster();
-		    m_cluster_1.m_register= new List<Register>();
-                    m_cluster_1.m_cluster = new List<Cluster>();
+		    var holder = new Cluster();
+		    holder.m_register= new List<Register>();
+                    holder.m_cluster = new List<Cluster>();
 
 		    foreach (var a_cluster in m_cluster)
 			{
@@ -164,9 +162,8 @@ namespace svdtoxmllib
 			    else
 				{
 				var i2 = i.ToString();
-				var i3 = i2;
 			    
-				c_cluster.m_name = a_cluster.m_name.Replace("%s",i2).Replace("%S",i3);
+				c_cluster.m_name = a_cluster.m_name.Replace("%s",i2).Replace("%S",i2);
 				}
 
 			    foreach (var reg in a_cluster.m_register)
@@ -178,20 +175,20 @@ namespace svdtoxmllib
 			        a_reg.m_fields   = reg.m_fields;
 			        c_cluster.m_register.Add(a_reg);
 			        }
-    			    m_cluster_1.m_cluster.Add(c_cluster);
+    			    holder.m_cluster.Add(c_cluster);
 			    }
 			}
 
 		    // Clear runs after the loop over the same list has finished, so the enumeration is not
 		    // invalidated.
 		    m_cluster.Clear();
-		    m_cluster.AddRange(m_cluster_1.m_cluster);
+		    m_cluster.AddRange(holder.m_cluster);
 		    }
 
 		if (m_register != null)
 		    {
-		    var m_cluster_1 = new Cluster();
-		    m_cluster_1.m_register= new List<Register>();
+		    var holder = new Cluster();
+		    holder.m_register= new List<Register>();
 
 		    foreach (var reg in m_register)
 			{
@@ -202,13 +199,13 @@ namespace svdtoxmllib
 			a_reg.m_offset  = "0x" +Convert.ToString(offset,16);
 
 			a_reg.m_fields   = reg.m_fields;
-			m_cluster_1.m_register.Add(a_reg);
+			holder.m_register.Add(a_reg);
 			}
 
 		    // The old list is emptied and then replaced by the holder's list, so any outside
 		    // reference to the old list now sees it empty.
 		    m_register.Clear();
-		    m_register = m_cluster_1.m_register;
+		    m_register = holder.m_register;
 		    }
 
 		result.Add(this);
@@ -279,8 +276,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_dim.ToString();
-		return str;
+		return m_i_dim.ToString();
                 }
             }
 
@@ -305,8 +301,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_dimIncrement.ToString();
-		return str;
+		return m_i_dimIncrement.ToString();
                 }
             }
 
@@ -333,8 +328,7 @@ namespace svdtoxmllib
                 {
                 // Written back as upper-case hex with a "0x" prefix, so a value parsed from
                 // decimal is not reproduced as it was read.
-                string resStr = String.Format("0x{0:X}", m_i_offset);
-                return resStr;
+                return String.Format("0x{0:X}", m_i_offset);
                 }
             }
         }
@@ -513,8 +507,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_dim.ToString();
-		return str;
+		return m_i_dim.ToString();
                 }
             }
 
@@ -541,8 +534,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_dimIncrement.ToString();
-		return str;
+		return m_i_dimIncrement.ToString();
                 }
             }
 
@@ -599,8 +591,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_msb.ToString();
-		return str;
+		return m_i_msb.ToString();
                 }
             }
 
@@ -627,8 +618,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_lsb.ToString();
-		return str;
+		return m_i_lsb.ToString();
                 }
             }
 
@@ -653,10 +643,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var msb = m_i_msb;
-		var lsb = m_i_lsb;
-		var str = "[" + msb + ":" + lsb + "]";
-		return str;
+		return "[" + m_i_msb + ":" + m_i_lsb + "]";
                 }
             }
 
@@ -683,8 +670,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_bitWidth.ToString();
-		return str;
+		return m_i_bitWidth.ToString();
                 }
             }
 
@@ -711,8 +697,7 @@ namespace svdtoxmllib
                 }
             get
                 {
-		var str = m_i_bitOffset.ToString();
-		return str;
+		return m_i_bitOffset.ToString();
                 }
             }
 
@@ -895,6 +880,11 @@ namespace svdtoxmllib
     [Serializable]
     public class EnumeratedValue : IComparable<EnumeratedValue>
     {
+	/// <summary>
+	/// What mIValue holds when a binary value text cannot be parsed.
+	/// </summary>
+	private const uint UnparsedValue = 42424242;
+
 	/** Field mIValue. */
 	[XmlIgnore]
 	public uint mIValue;
@@ -922,10 +912,8 @@ namespace svdtoxmllib
 	/** Constructor EnumeratedValue. */
 	public EnumeratedValue(EnumeratedValue enum_val, string s_value)
 	    {
-	    var m_name        = enum_val.mName;
-	    var m_description = enum_val.mDescription;
-	    mPName = StringNormalizator.NormalizeEnumString(m_name);
-	    mPDescription = StringNormalizator.NormalizeDescString(m_description);
+	    mPName = StringNormalizator.NormalizeEnumString(enum_val.mName);
+	    mPDescription = StringNormalizator.NormalizeDescString(enum_val.mDescription);
 	    mValue = s_value;
 	    }
 
@@ -941,10 +929,9 @@ namespace svdtoxmllib
 	    // failed "#" or "0b" parse can still hold them.
 	    if (null != mSValue)
 		{
-		var temp = mSValue;
-		for (var i = 0; i < temp.Length; ++i)
+		for (var i = 0; i < mSValue.Length; ++i)
 		    {
-		    switch (temp[i])
+		    switch (mSValue[i])
 			{
 			case	'X':
 			case	'x':
@@ -1019,8 +1006,7 @@ namespace svdtoxmllib
 	/** Method ResolveDontCareBits. */
 	public static string[] ResolveDontCareBits(string input)
 	    {
-	    string[] input_1 = {input};
-	    return ResolveDontCareBits(input_1);
+	    return ResolveDontCareBits(new string[] {input});
 	    }
 
 	/// <summary>
@@ -1035,8 +1021,7 @@ namespace svdtoxmllib
 		}
 	    else
 		{
-		const uint aux = 42424242;
-		return aux;
+		return UnparsedValue;
 		}
 	    }
 
@@ -1080,10 +1065,9 @@ namespace svdtoxmllib
                 if (value.StartsWith("0x"))
                     {
                     mIValue = uint.Parse(value.Substring(2), NumberStyles.HexNumber);
-		    var tmp = mIValue;
 		    // mSValue holds the decimal form of any parsed number, so hex input reads back as
 		    // decimal.
-		    mSValue = tmp.ToString();
+		    mSValue = mIValue.ToString();
                     }
                 else if (value.StartsWith("#"))
                     {
@@ -1091,13 +1075,12 @@ namespace svdtoxmllib
 		        {
                         var tmp = Convert.ToInt32(value.Substring(1), 2);
                         mIValue = (uint)tmp;
-			var temp = (uint)tmp;
-			mSValue = temp.ToString();
+			mSValue = mIValue.ToString();
 			}
 		    catch (Exception)
 			{
 			mSValue = value.Substring(1);
-			mIValue = 42424242;
+			mIValue = UnparsedValue;
 			}
                     }
                 else
@@ -1108,13 +1091,12 @@ namespace svdtoxmllib
 			    {
 			    var tmp = Convert.ToInt32(value.Substring(2), 2);
 			    mIValue = (uint)tmp;
-			    var temp = (uint)tmp;
-			    mSValue = temp.ToString();
+			    mSValue = mIValue.ToString();
 			    }
 			catch (Exception)
 			    {
 			    mSValue = value.Substring(2);
-			    mIValue = 42424242;
+			    mIValue = UnparsedValue;
 			    }
 			}
 		    else
@@ -1122,8 +1104,7 @@ namespace svdtoxmllib
 			// Plain decimal is not caught, so bad text throws from the setter.
 			var tmp = uint.Parse(value, NumberStyles.Integer);
                         mIValue = tmp;
-			var temp = tmp;
-			mSValue = temp.ToString();
+			mSValue = mIValue.ToString();
 			}
 		    }
 		}
