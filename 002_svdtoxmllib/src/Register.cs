@@ -20,61 +20,52 @@ namespace svdtoxmllib
         {
             if (source.m_s_access != null)
             {
-                string s = source.m_s_access;
                 // Setting through the property also derives m_e_access; if the source access is
                 // null, the copy keeps AccessType's default, which is Unknown.
-                this.m_access = String.Copy(s);
+                this.m_access = source.m_s_access;
             }
             if (source.m_p_derivated != null)
             {
-                string s = String.Copy(source.m_p_derivated);
-                m_p_derivated = StringNormalizator.Normalize(s, false);
+                m_p_derivated = StringNormalizator.Normalize(source.m_p_derivated, false);
             }
             if (source.m_p_description != null)
             {
-                string s = String.Copy(source.m_p_description);
-                m_p_description = StringNormalizator.NormalizeDescString(s);
+                m_p_description = StringNormalizator.NormalizeDescString(source.m_p_description);
             }
             // ToString on a number never returns null, so dim, dimIncrement and size are always
             // copied, and an unset source gives "0".
             if (source.m_i_dim.ToString() != null)
             {
-                string s = source.m_i_dim.ToString();
-                this.m_dim = String.Copy(s);
+                this.m_dim = source.m_i_dim.ToString();
             }
             if (source.m_i_dimIncrement.ToString() != null)
             {
-                string s = source.m_i_dimIncrement.ToString();
-                this.m_dimIncrement = String.Copy(s);
+                this.m_dimIncrement = source.m_i_dimIncrement.ToString();
             }
             if (source.m_p_displayName != null)
             {
-                string s = String.Copy(source.m_p_displayName);
-                m_p_displayName = StringNormalizator.Normalize(s, false);
+                m_p_displayName = StringNormalizator.Normalize(source.m_p_displayName, false);
             }
             if (source.m_p_name != null)
             {
-                string s = String.Copy(source.m_p_name);
-                m_p_name = StringNormalizator.Normalize(s, false);
+                m_p_name = StringNormalizator.Normalize(source.m_p_name, false);
             }
 
             // m_offset always has a value because its getter formats m_i_offset, so this branch
             // always runs.
             if (source.m_offset != null)
             {
-                this.m_offset = String.Copy(source.m_offset);
+                this.m_offset = source.m_offset;
             }
 
             if (source.m_s_readAction != null)
             {
-                string s = source.m_s_readAction;
-                this.m_readAction = String.Copy(s);
+                this.m_readAction = source.m_s_readAction;
             }
 
             if (source.m_i_size.ToString() != null)
             {
-                string s = source.m_i_size.ToString();
-                this.m_size = String.Copy(s);
+                this.m_size = source.m_i_size.ToString();
             }
         }
 
