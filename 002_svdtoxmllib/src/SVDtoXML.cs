@@ -118,8 +118,8 @@ namespace svdtoxmllib
                 Hashtable m_Peripherals = new Hashtable();
                 Hashtable m_PeriphInversRef = new Hashtable();
                 Hashtable m_PeriphReverseRef = new Hashtable();
-                string period_name;
-                string period_groupname;
+                string periph_name;
+                string periph_groupname;
                 XmlWriter wr;
                 int iNbMod = 0;
 
@@ -131,22 +131,22 @@ namespace svdtoxmllib
                 top.LoadArchitecture(top_architecture_file_name, xml_schema_file_name, message_queue, message_queue_mutex, errors);
                 foreach (Peripheral periph in top.m_Top.m_peripherals.m_peripheral)
                 {
-                    period_name = periph.m_name;
-                    period_groupname = periph.m_groupName;
+                    periph_name = periph.m_name;
+                    periph_groupname = periph.m_groupName;
 
                     // Hashtable.Add throws on a repeated key, so two peripherals with the same
                     // name end the conversion and surface as a SvdToXmlConverterException from the
                     // general catch.
-                    m_Peripherals.Add(period_name, periph);
+                    m_Peripherals.Add(periph_name, periph);
                     // The index-to-name table keeps the file order for the per-peripheral pass,
                     // since iterating a Hashtable gives no defined order.
-                    m_PeriphInversRef.Add(iNbMod, period_name);
-                    m_PeriphReverseRef.Add(period_name, iNbMod);
+                    m_PeriphInversRef.Add(iNbMod, periph_name);
+                    m_PeriphReverseRef.Add(periph_name, iNbMod);
 
                     // Groups keep the order in which each group name first appears; a peripheral
                     // without a group name still forms its own null-named group.
-                    if (!(m_GroupList.Contains(period_groupname)))
-                        m_GroupList.Add(period_groupname);
+                    if (!(m_GroupList.Contains(periph_groupname)))
+                        m_GroupList.Add(periph_groupname);
 
                     iNbMod++;
                 }
@@ -364,7 +364,7 @@ namespace svdtoxmllib
         /// </summary>
         private bool isBitfldValuesOversize(EnumeratedValues value, bool isName)
         {
-            int iTemp = 0;
+            int length = 0;
 
             foreach (EnumeratedValue ev in value.m_enumeratedValue)
             {
@@ -372,15 +372,15 @@ namespace svdtoxmllib
                 {
                     if (isName == true)
                     {
-                        iTemp = iTemp + ev.mName.Length;
+                        length = length + ev.mName.Length;
                     }
                     else
                     {
-                        iTemp = iTemp + ev.mDescription.Length;
+                        length = length + ev.mDescription.Length;
                     }
                 }
             }
-            if (iTemp > 4095)
+            if (length > 4095)
                 return true;
             return false;
         }

@@ -90,7 +90,7 @@ namespace consolesvdconverter
                 settings.inputsSize = fileNames.Count;
 
                 String maxSvdFile = null;
-                int longestSvdFile = -1;
+                int maxSvdFileLength = -1;
                 foreach (var item in fileNames)
                 {
                     var fi = new System.IO.FileInfo(item);
@@ -98,8 +98,8 @@ namespace consolesvdconverter
                     // Strict greater-than keeps the first of several equally sized files. The cast
                     // to int assumes no file exceeds int.MaxValue bytes, or the running maximum
                     // turns negative.
-                    if (fi.Length > longestSvdFile)
-                    { maxSvdFile = item; longestSvdFile = (int)fi.Length; }
+                    if (fi.Length > maxSvdFileLength)
+                    { maxSvdFile = item; maxSvdFileLength = (int)fi.Length; }
 
                 }
 
@@ -118,10 +118,10 @@ namespace consolesvdconverter
                 }
                 foreach (var svdFileName in fileNames)
                 {
-                    var pp = loadPerfile(settings, project, svdFileName);
-                    // pp is null when a file failed to convert; what happens then depends on
+                    var other = loadPerfile(settings, project, svdFileName);
+                    // other is null when a file failed to convert; what happens then depends on
                     // UpdateFrom.
-                    perfilexml.UpdateFrom(pp);
+                    perfilexml.UpdateFrom(other);
                 }
 
                 try
