@@ -377,10 +377,8 @@ namespace perfilexmllib
                         {
                             // Entries are keyed by the field's position inside its register, so
                             // column i gathers the i-th field of every register.
-                            var nlent = new KeyValuePair<int, int>(fieldNumber, field.ShortName.Length);
-                            listFieldNameLength.Add(nlent);
-                            var vlent = new KeyValuePair<int, int>(fieldNumber, field.mValuesMaxWidth);
-                            listFieldValueBitCnt.Add(vlent);
+                            listFieldNameLength.Add(new KeyValuePair<int, int>(fieldNumber, field.ShortName.Length));
+                            listFieldValueBitCnt.Add(new KeyValuePair<int, int>(fieldNumber, field.mValuesMaxWidth));
                             fieldNumber++;
                             // The largest field count in any register is the number of column
                             // positions.
