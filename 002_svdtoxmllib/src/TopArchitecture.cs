@@ -745,8 +745,8 @@ namespace svdtoxmllib
                     // one.
                     if (m_settings.special_element_list[number].module.ToLower() == moduleName.ToLower() && name.ToLower() == m_settings.special_element_list[number].name.ToLower())
                     {
-                        // Only the first character of new_type, lowercased, is used. Any other
-                        // character than h or w leaves the access type unchanged.
+                        // Only the first character of new_type, lowercased, is used. Any
+                        // character other than h or w leaves the access type unchanged.
                         int type = m_settings.special_element_list[number].new_type.ToLower().Substring(0, 1).ToCharArray()[0];
                         switch (type)
                         {
